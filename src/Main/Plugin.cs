@@ -3,7 +3,6 @@ using Autofac;
 using Plugin.App.EventsHandlers;
 using Plugin.App.Extensions;
 using Plugin.Sdk;
-using Plugin.Sdk.Enums;
 using Plugin.Sdk.Interfaces;
 using TerminalService.Sdk;
 using TerminalService.Sdk.EventsHandlers;

@@ -1,12 +1,9 @@
-using Awesome.Worker.Base;
-using Plugin.App.Exceptions;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Helpers;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
-using Plugin.Sdk.Wpf;
 using RestSharp;
 using TerminalService.Sdk.Interfaces;
 using Newtonsoft.Json;
@@ -133,7 +130,7 @@ namespace Plugin.App.Services
         {
             var key = "config_validation";
             var config = _configurationService.Load();
-            var loginClient = PluginContext.Container.Resolve<ILoginClient>(new NamedParameter("sailPlayConfig", config.FirstSailPlayAccount));
+            var loginClient = PluginContext.Container.Resolve<ILoginClient>(new Autofac.NamedParameter("sailPlayConfig", config.FirstSailPlayAccount));
             var diagnosticResult = new DiagnosticItem
             {
                 Description = string.Empty,

@@ -104,7 +104,7 @@ public sealed class BarcodeScanHandler : IEventsHandler
                 userData = _sailPlayUserService.CreateGuest(phoneNumber, cardNumber);
             }
 
-            if (userData is null || userData.Status != ResponceStatusCodeStatus.OK)
+            if (userData is null || userData.Status != ResponceStatus.Ok)
             {
                 _operationService.AddErrorMessage("Не удалось получить информацию о госте.");
                 return false;

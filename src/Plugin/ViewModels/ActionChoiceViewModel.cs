@@ -22,7 +22,6 @@ using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.App.Models.Configs;
 using Plugin.App.Services.SailPlay;
-using Plugin.Sdk.Enums;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Helpers;
 using Plugin.Sdk.Services;

@@ -20,7 +20,6 @@ using Serilog;
 using System;
 using System.Linq;
 using Plugin.Sdk.Extensions;
-using Plugin.App.Services.SailPlay.Helpers;
 using System.Collections.Immutable;
 using Resto.Front.Api.Data.View;
 
@@ -202,7 +201,7 @@ namespace Plugin.App.Services.IikoFront
             try
             {
                 var status = LoyaltyService.CheckPromocode(promocode);
-                if (status == LoyaltySailPlayService.PromocodeStatus.Available)
+                if (status == LoyaltySailPlayService.PromocodeStatus.Ok)
                 {
                     _orderCouponService.AddCoupon(order, promocode, _operationService);
                     UnmarkDeliveryAsPromocodeProblem(order);

@@ -4,8 +4,6 @@ using Plugin.App.Extensions.SailPlay;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
-using Plugin.App.Services.SailPlay.Helpers;
-using Plugin.App.Services.SailPlay.Models;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Wpf.Interfaces;
 using Resto.Front.Api;
@@ -21,11 +19,8 @@ using System.Reactive.Disposables;
 using Plugin.App.Services.SailPlay;
 using Plugin.App.Constants;
 using System.Windows;
-using Plugin.App.Models.SailPlay;
 using System.Collections.Immutable;
-using Plugin.App.Utils;
 using Plugin.App.Extensions;
-using Plugin.App.Services.SailPlay.API;
 
 namespace Plugin.App.Services.IikoFront
 {

@@ -14,7 +14,6 @@ using Plugin.App.Extensions.SailPlay;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
-using Plugin.App.Models.SailPlay;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;
 using Resto.Front.Api;

@@ -1,0 +1,187 @@
+using System;
+using System.Globalization;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using Clients.SailPlay.Enums;
+using Plugin.App.Interfaces;
+using Plugin.Sdk.Wpf.Controls;
+using Plugin.Sdk.Wpf.ViewModels;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using Resto.Front.Api.Data.Orders;
+using Serilog;
+
+namespace Plugin.App.Wpf.ViewModels
+{
+    /// <summary> Бонусы и акции: гость заказа, его баллы и списание баллов </summary>
+    public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IDisposable
+    {
+        private readonly ILogger                 _logger;
+        private readonly IOrderUserService       _orderUserService;
+        private readonly ILoyaltySailPlayService _loyaltySailPlayService;
+        private readonly IOrder                  _order;
+        private readonly CompositeDisposable     _disposables = new CompositeDisposable();
+
+        private const string DefaultStatusMessage = "Введите количество баллов для списания.";
+
+        public LoyaltyViewModel(ILogger logger,
+                                IOrderUserService orderUserService,
+                                ILoyaltySailPlayService loyaltySailPlayService,
+                                IOrder order,
+                                IScreen screen)
+        {
+            _logger                 = logger;
+            _orderUserService       = orderUserService;
+            _loyaltySailPlayService = loyaltySailPlayService;
+            _order                  = order;
+            HostScreen              = screen;
+            StatusMessage           = "Получение информации о госте и баллах.";
+
+            var canBack = this.WhenAnyValue(x => x.HostScreen.Router.NavigationStack.Count).Select(count => count > 1);
+
+            LoadCommand        = ReactiveCommand.CreateFromObservable(() => Start(Load));
+            WriteOffCommand    = ReactiveCommand.CreateFromObservable(() => Start(WriteOff));
+            ToPayCommand       = ReactiveCommand.CreateFromObservable(() => Start(ToPay));
+            BackCommand        = ReactiveCommand.CreateFromObservable(() => Start(NavigateBack), canBack);
+
+            foreach (var command in new[] { LoadCommand, WriteOffCommand, ToPayCommand, BackCommand })
+                command.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)).DisposeWith(_disposables);
+
+            LoadCommand.Execute().Subscribe().DisposeWith(_disposables);
+        }
+
+        private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
+
+        public string UrlPathSegment => "LoyaltyView";
+
+        public IScreen HostScreen { get; }
+
+        [Reactive] public string GuestName { get; set; }
+        [Reactive] public string GuestPhone { get; set; }
+        [Reactive] public decimal Points { get; set; }
+        [Reactive] public decimal PointsMax { get; set; }
+        [Reactive] public decimal ProvisionalPoints { get; set; }
+        [Reactive] public string PointsToSpend { get; set; }
+        [Reactive] public string StatusMessage { get; set; }
+        [Reactive] public StatusPanelState PanelState { get; set; }
+
+        public ReactiveCommand<Unit, Unit> LoadCommand { get; }
+        public ReactiveCommand<Unit, Unit> WriteOffCommand { get; }
+        public ReactiveCommand<Unit, Unit> ToPayCommand { get; }
+        public ReactiveCommand<Unit, Unit> BackCommand { get; }
+
+        private IObservable<Unit> Start(Action action)
+            => Observable.StartAsync(() => Task.Factory.StartNew(() => Run(action)), RxApp.MainThreadScheduler);
+
+        private void Run(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, e.Message);
+            }
+        }
+
+        private void SetStatus(StatusPanelState state, string message)
+            => Dispatcher?.Invoke(() =>
+            {
+                PanelState    = state;
+                StatusMessage = message;
+            });
+
+        private void Load()
+        {
+            try
+            {
+                var userData = _orderUserService.GetUserData(_order, true);
+                if (userData == null || userData.Status != ResponceStatus.Ok)
+                {
+                    SetStatus(StatusPanelState.Warning, "Гость не добавлен в заказ: баллы списать нельзя.");
+                    return;
+                }
+
+                var pointsMax   = _loyaltySailPlayService.GetPointsMax(_order);
+                var provisional = _loyaltySailPlayService.GetProvisionalPoints(_order);
+                Dispatcher?.Invoke(() =>
+                {
+                    GuestName         = string.Join(" ", userData.FirstName, userData.LastName).Trim();
+                    GuestPhone        = userData.Phone;
+                    Points            = userData.Points;
+                    PointsMax         = pointsMax;
+                    ProvisionalPoints = provisional;
+                    PointsToSpend     = provisional > 0 ? provisional.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                    PanelState        = StatusPanelState.Neutral;
+                    StatusMessage     = DefaultStatusMessage;
+                });
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, e.Message);
+                SetStatus(StatusPanelState.Error, "Не удалось получить информацию о госте.");
+            }
+        }
+
+        private void WriteOff()
+        {
+            try
+            {
+                var text = PointsToSpend?.Trim();
+                if (string.IsNullOrEmpty(text))
+                {
+                    SetStatus(StatusPanelState.Error, DefaultStatusMessage);
+                    return;
+                }
+
+                if (!decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var points) || points < 0)
+                {
+                    SetStatus(StatusPanelState.Error, $"Значение '{text}' не является количеством баллов.");
+                    return;
+                }
+
+                if (points > PointsMax)
+                {
+                    SetStatus(StatusPanelState.Error, $"Можно списать не более {PointsMax:0.##} баллов.");
+                    return;
+                }
+
+                _loyaltySailPlayService.AddProvisionalPoints(points, _order);
+                var provisional = _loyaltySailPlayService.GetProvisionalPoints(_order);
+                Dispatcher?.Invoke(() => ProvisionalPoints = provisional);
+                SetStatus(StatusPanelState.Success, $"К списанию {provisional:0.##} баллов.");
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, e.Message);
+                SetStatus(StatusPanelState.Error, "Не удалось списать баллы.");
+            }
+        }
+
+        private void ToPay()
+            => Dispatcher?.Invoke(() =>
+            {
+                try
+                {
+                    (HostScreen as AppRouterScreen)?.View.Close();
+                }
+                finally
+                {
+                    Dispose();
+                }
+            });
+
+        private void NavigateBack()
+            => Dispatcher?.Invoke(() =>
+            {
+                Dispose();
+                HostScreen.Router.NavigateBack.Execute().Subscribe();
+            });
+
+        public void Dispose() => _disposables.Dispose();
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for the maker's Plugin.Sdk.Wpf router window: a WPF window whose content follows its ReactiveUI router.
+using System;
+using System.Windows;
+using ReactiveUI;
+
+namespace Plugin.Sdk.Wpf.ViewModels
+{
+    public class AppRouterScreen : ReactiveObject, IScreen
+    {
+        public AppRouterScreen(string title = null)
+        {
+            View = new Window
+            {
+                Title = title ?? string.Empty,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen,
+                ResizeMode = ResizeMode.NoResize
+            };
+            var subscription = Router.CurrentViewModel.Subscribe(vm => View.Dispatcher.Invoke(() => View.Content = ResolveView(vm)));
+            View.Closed += (_, _) => subscription.Dispose();
+        }
+
+        public RoutingState Router { get; } = new RoutingState();
+
+        public Window View { get; }
+
+        private static object ResolveView(IRoutableViewModel viewModel)
+        {
+            if (viewModel == null)
+                return null;
+            var view = ViewLocator.Current.ResolveView(viewModel)
+                       ?? throw new InvalidOperationException($"Не найдено представление для {viewModel.GetType().Name}.");
+            view.ViewModel = viewModel;
+            if (view is FrameworkElement element)
+                element.DataContext = viewModel;
+            return view;
+        }
+    }
+}
