@@ -1,5 +1,6 @@
 using Autofac;
 using Autofac.Core;
+using Autofac.Features.ResolveAnything;
 using Clients.SailPlay;
 using Clients.SailPlay.Interfaces;
 using Clients.SailPlay.Models;
@@ -32,7 +33,7 @@ namespace Plugin.App
             builder.RegisterType<DeliveryOrderCheckinService>().As<IDeliveryOrderCheckinService>().SingleInstance();
             builder.RegisterType<ViewService>().As<IViewService>().SingleInstance();
             builder.RegisterType<SimpleResourceService>().SingleInstance();
-            builder.RegisterAssemblyTypes(ThisAssembly).Where(type => type.Name.EndsWith("ViewModel"));
+            builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(type => type.Name.EndsWith("ViewModel")));
             builder.RegisterType<DiagnosticService>().As<IDiagnosticService>().SingleInstance();
             builder.RegisterType<OrderService>().As<IOrderService>().SingleInstance().AutoActivate();
             builder.RegisterType<LoyaltySailPlayService>().As<ILoyaltySailPlayService>().InstancePerDependency();

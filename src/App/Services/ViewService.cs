@@ -85,11 +85,7 @@ namespace Plugin.App.Services
             {
                 try
                 {
-                    _scope.Resolve<SimpleResourceService>();
-                    Locator.CurrentMutable.RegisterViewsForViewModels(typeof(ViewService).Assembly);
-                    var screen = new AppRouterScreen("SailPlay");
-                    navigate(screen, ex => error ??= ex);
-                    screen.View.ShowDialog();
+                    ShowWindow(navigate, ex => error ??= ex);
                 }
                 catch (Exception ex)
                 {
@@ -104,6 +100,15 @@ namespace Plugin.App.Services
             {
                 ExceptionDispatchInfo.Capture(error).Throw();
             }
+        }
+
+        private void ShowWindow(Action<AppRouterScreen, Action<Exception>> navigate, Action<Exception> onError)
+        {
+            _scope.Resolve<SimpleResourceService>();
+            Locator.CurrentMutable.RegisterViewsForViewModels(typeof(ViewService).Assembly);
+            var screen = new AppRouterScreen("SailPlay");
+            navigate(screen, onError);
+            screen.View.ShowDialog();
         }
     }
 }
