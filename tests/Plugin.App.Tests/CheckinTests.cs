@@ -1,0 +1,75 @@
+using System.Linq;
+using System.Threading;
+using Plugin.App.Constants;
+using Resto.Front.Api.Data.Orders;
+using Xunit;
+
+namespace Plugin.App.Tests
+{
+    [Collection("Plugin")]
+    public class CheckinTests
+    {
+        private readonly PluginFixture _fixture;
+
+        public CheckinTests(PluginFixture fixture) => _fixture = fixture;
+
+        [Theory]
+        [InlineData("79991112233", "Анна", "Phone")]
+        [InlineData("1234567890", "Пётр", "Card")]
+        [InlineData("79995550001", "Без имени", "Phone")]
+        public void Scan_OfAPhoneOrCard_PutsTheGuestOnTheOrderAndChecksThemIn(string code, string name, string checkInType)
+        {
+            var host = _fixture.Front.Host;
+            var order = _fixture.NewOrder("Салат");
+
+            Assert.True(host.ScanBarcode(order.Id, code));
+
+            order = _fixture.Front.Order(order.Id);
+            Assert.Equal(name, host.GetClientById(order.CustomerIds.Single()).Name);
+            Assert.Contains(order.Items.OfType<IOrderProductItem>(), item => item.Product.Name == SailPlayConstants.CommentProductName && item.Comment.Contains(name));
+            Assert.Equal(checkInType, host.TryGetOrderExternalDataByKey(order, "sailplay-checkin-type"));
+            Assert.Equal("False", host.TryGetOrderExternalDataByKey(order, "sailplay-checkin-by-hand"));
+            Assert.Contains(SailPlayConstants.CheckInTag, _fixture.Front.SailPlay.FindGuest(code).Tags);
+        }
+
+        [Fact]
+        public void Scan_WithTheGuestsEmail_AddsItToTheIikoClient()
+        {
+            var host = _fixture.Front.Host;
+            var order = _fixture.NewOrder("Суп");
+
+            host.ScanBarcode(order.Id, "79991112233");
+
+            var client = host.GetClientById(_fixture.Front.Order(order.Id).CustomerIds.Single());
+            Assert.Contains(client.Emails, email => email.Value == "anna@example.com");
+        }
+
+        [Fact]
+        public void Scan_OfACodeThatIsNeitherPhoneNorCard_ShowsAnErrorAndChangesNothing()
+        {
+            var host = _fixture.Front.Host;
+            var order = _fixture.NewOrder("Салат");
+
+            Assert.False(host.ScanBarcode(order.Id, "abc-1"));
+
+            Assert.Contains(host.Shown, text => text.Contains("Значение 'abc-1' не было определено как телефон или карта."));
+            order = _fixture.Front.Order(order.Id);
+            Assert.Empty(order.CustomerIds);
+            Assert.Single(order.Items);
+        }
+
+        [Fact]
+        public void ClientOnATableOrder_IsCreatedInSailPlayOnce()
+        {
+            var host = _fixture.Front.Host;
+            var order = _fixture.NewOrder("Салат");
+
+            host.AddGuestToOrder(order.Id, "79990000042");
+            Thread.Sleep(3000);
+            host.AddOrderItem(order.Id, host.GetProductsByHostRestraunt().First(p => p.Name == "Суп"));
+            Thread.Sleep(3000);
+
+            Assert.Single(_fixture.Front.SailPlay.Guests, guest => guest.Phone == "79990000042");
+        }
+    }
+}
