@@ -46,18 +46,24 @@ namespace Example
                                 ? front.Host.GetOrders(true, true).First(o => o.Number.ToString() == words[1])
                                 : front.Host.OpenOrder();
                             front.Host.ShowOrderEditScreen(order.Id);
-                            Console.WriteLine($"Заказ {order.Number}");
+                            Console.WriteLine($"Заказ {order.Number} {order.Id}");
                             break;
                         case "add":
                             var amount = words.Length > 2 && decimal.TryParse(words.Last(), out var a) ? a : 1;
                             var name = amount == 1 && !decimal.TryParse(words.Last(), out _) ? rest : rest.Substring(0, rest.LastIndexOf(' '));
                             front.Host.AddOrderItem(order.Id, Product(front, name), amount);
                             break;
+                        case "promocode":
+                            var status = front.Resolve<ILoyaltySailPlayService>().CheckPromocode(rest);
+                            if (status == Plugin.App.Services.SailPlay.LoyaltySailPlayService.PromocodeStatus.Ok)
+                                front.Resolve<IOrderCouponService>().AddCoupon(order, rest, front.Host);
+                            Console.WriteLine($"Промокод {rest}: {status}");
+                            break;
                         case "client": front.Host.AddGuestToOrder(order.Id, rest); break;
                         case "scan": Console.WriteLine(front.Host.ScanBarcode(order.Id, rest) ? "Код принят плагином" : "Код не принят"); break;
                         case "button": Console.WriteLine(front.Host.PressOrderButton(order.Id, rest) ? "Нажата" : "Нет такой кнопки"); break;
                         case "menu": Console.WriteLine(front.Host.PressPluginsMenuItem(rest) ? "Нажат" : "Нет такого пункта"); break;
-                        case "bill": Console.WriteLine(front.Host.PrintBill(order.Id) ?? "Пречек не напечатан"); break;
+                        case "bill": if (front.Host.PrintBill(order.Id) == null) Console.WriteLine("Пречек не напечатан"); break;
                         case "cancelbill": front.Host.CancelBill(order.Id); break;
                         case "addpay":
                             var type = front.Host.GetPaymentTypes().First(t => rest.StartsWith(t.Name + " "));

@@ -163,13 +163,13 @@ namespace Resto.Front.Api
                     delivery.ClientRef = FindOrCreateClient(clientPhone, null, null);
                     delivery.Customers = ImmutableList.Create(delivery.ClientRef.Id);
                 }
-                foreach (var product in addProducts ?? new IProduct[0]) delivery.ItemList = delivery.ItemList.Add(new OrderItem(Find(_products, product.Id, "Продукт"), 1));
+                foreach (var product in addProducts ?? new IProduct[0]) delivery.ItemList = delivery.ItemList.Add(new OrderItem(Find(_products, product.Id, "Продукт"), 1) { Owner = delivery });
                 return (IDeliveryOrder)delivery;
             });
 
         public IOrderProductItem AddOrderItem(Guid orderId, IProduct product, decimal amount = 1) => Change(orderId, order =>
         {
-            var item = new OrderItem(Find(_products, product.Id, "Продукт"), amount);
+            var item = new OrderItem(Find(_products, product.Id, "Продукт"), amount) { Owner = order };
             order.ItemList = order.ItemList.Add(item);
             return (IOrderProductItem)item;
         });
@@ -316,7 +316,7 @@ namespace Resto.Front.Api
                     var child = NewOrder(parent is DeliveryOrder);
                     child.Customers = parent.Customers;
                     if (parent is DeliveryOrder d && child is DeliveryOrder c) (c.ClientRef, c.OriginName) = (d.ClientRef, d.OriginName);
-                    child.ItemList = group.Select(i => new OrderItem(i.ProductRef, i.Amount) { Status = i.Status, Comment = i.Comment }).ToImmutableList();
+                    child.ItemList = group.Select(i => new OrderItem(i.ProductRef, i.Amount) { Status = i.Status, Comment = i.Comment, Owner = child }).ToImmutableList();
                     created.Add(child);
                 }
                 if (created.Count > 0) parent.Status = OrderStatus.Deleted;
@@ -711,13 +711,13 @@ namespace Resto.Front.Api
         // The discount sum shared out over the items in proportion to their sums.
         private static IReadOnlyDictionary<Guid, decimal> Spread(Order order, decimal sum)
         {
-            var items = order.ItemList.Where(i => !i.Deleted && i.ResultSum > 0).ToList();
-            var total = items.Sum(i => i.ResultSum);
+            var items = order.ItemList.Where(i => !i.Deleted && i.Sum > 0).ToList();
+            var total = items.Sum(i => i.Sum);
             var result = new Dictionary<Guid, decimal>();
             var rest = sum;
             for (var i = 0; i < items.Count; i++)
             {
-                var share = i == items.Count - 1 ? rest : Math.Round(sum * items[i].ResultSum / total, 2);
+                var share = i == items.Count - 1 ? rest : Math.Round(sum * items[i].Sum / total, 2);
                 result[items[i].Id] = share;
                 rest -= share;
             }
@@ -730,7 +730,7 @@ namespace Resto.Front.Api
             text.AppendLine($"{title}, заказ №{order.Number}");
             foreach (var item in order.ItemList.Where(i => !i.Deleted))
             {
-                text.AppendLine(Pair($"{item.Product.Name} x{item.Amount:0.###}", $"{item.ResultSum:0.00}"));
+                text.AppendLine(Pair($"{item.Product.Name} x{item.Amount:0.###}", $"{item.Sum:0.00}"));
                 if (!string.IsNullOrEmpty(item.Comment)) text.AppendLine("  " + item.Comment);
             }
             text.AppendLine(Pair("Сумма:", $"{order.FullSum:0.00}"));
@@ -839,7 +839,7 @@ namespace Resto.Front.Api
             public IReadOnlyList<IPaymentItem> Payments => PaymentList;
             public IReadOnlyList<IDiscountItem> Discounts => DiscountList;
             public IReadOnlyList<Guid> CustomerIds => Customers;
-            public decimal FullSum => ItemList.Where(i => !i.Deleted).Sum(i => i.ResultSum);
+            public decimal FullSum => ItemList.Where(i => !i.Deleted).Sum(i => i.Sum);
             public decimal ResultSum => FullSum - DiscountList.Sum(d => d.Sum);
             public bool WasPrepaid => PaymentList.Any(p => p.Prepaid);
             public decimal ProcessedPaymentsSum => PaymentList.Where(p => p.IsProcessed).Sum(p => p.Sum);
@@ -858,7 +858,10 @@ namespace Resto.Front.Api
         {
             public Guid Id { get; } = Guid.NewGuid();
             public Product ProductRef => product; public IProduct Product => product;
-            public decimal Amount => amount; public decimal Price { get; } = product.Price; public decimal ResultSum => Price * amount;
+            public decimal Amount => amount; public decimal Price { get; } = product.Price; public decimal Sum => Price * amount;
+            // the item's sum less its share of the order's discounts
+            public decimal ResultSum => Sum - (Owner?.DiscountList.Sum(d => d.DiscountSums.TryGetValue(Id, out var share) ? share : 0) ?? 0);
+            public Order Owner { get; set; }
             public OrderItemStatus Status { get; set; }
             public string Comment { get; set; }
             public bool Deleted { get; set; }
@@ -905,7 +908,7 @@ namespace Resto.Front.Api
             public IOrderProductItemStub AddOrderProductItem(decimal amount, IProduct product, IOrderStub order)
             {
                 var item = new OrderItem(_host.Locked(() => Find(_host._products, product.Id, "Продукт")), amount);
-                Add(order, o => { CheckOpen(o); o.ItemList = o.ItemList.Add(item); });
+                Add(order, o => { CheckOpen(o); item.Owner = o; o.ItemList = o.ItemList.Add(item); });
                 return item;
             }
 
