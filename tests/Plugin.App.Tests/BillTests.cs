@@ -1,0 +1,135 @@
+using System;
+using System.Linq;
+using Clients.Payload;
+using Clients.SailPlay;
+using Plugin.App.Constants;
+using Plugin.App.Interfaces;
+using Resto.Front.Api.Data.Orders;
+using Xunit;
+
+namespace Plugin.App.Tests
+{
+    [Collection("Plugin")]
+    public class BillTests
+    {
+        private readonly PluginFixture _fixture;
+
+        public BillTests(PluginFixture fixture) => _fixture = fixture;
+
+        /// <summary> Салат and two Кофе (650), Анна checked in, the coupon SUMMER (10%) and 100 points put to spending. </summary>
+        private IOrder OrderWithGuestCouponAndPoints()
+        {
+            var order = _fixture.NewOrder("Салат", "Кофе", "Кофе");
+            _fixture.Front.Host.ScanBarcode(order.Id, "79991112233");
+            _fixture.Front.Resolve<IOrderCouponService>().AddCoupon(order, "SUMMER", _fixture.Front.Host);
+            _fixture.Front.Resolve<ILoyaltySailPlayService>().AddProvisionalPoints(100, order);
+            return order;
+        }
+
+        private static bool HasCommentProduct(IOrder order) =>
+            order.Items.OfType<IOrderProductItem>().Any(item => !item.Deleted && item.Product.Name == SailPlayConstants.CommentProductName);
+
+        [Fact]
+        public void Bill_PaysThePointsAndAppliesTheSailPlayDiscount()
+        {
+            var host = _fixture.Front.Host;
+            var order = OrderWithGuestCouponAndPoints();
+
+            Assert.NotNull(host.PrintBill(order.Id));
+
+            order = _fixture.Front.Order(order.Id);
+            Assert.False(HasCommentProduct(order));
+            Assert.Equal(100, order.Payments.Single(p => p.Type.Name == SailPlayConstants.PointsPaymentTypeName).Sum);
+            Assert.Equal(65, order.Discounts.Single(d => d.DiscountType.Name == SailPlayConstants.DiscountTypeName).Sum);
+            Assert.Equal(100, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-spent-bonuses")));
+            Assert.Equal(24, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-earned-bonuses")));
+            Assert.Equal(65, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-discount-amount")));
+        }
+
+        [Fact]
+        public void Bill_PrintsTheLoyaltyLines()
+        {
+            var order = OrderWithGuestCouponAndPoints();
+
+            var text = _fixture.Front.Host.PrintBill(order.Id);
+
+            Assert.Matches(@"Будет накоплено бонусов:\s+24", text);
+            Assert.Matches(@"Будет списано бонусов:\s+100", text);
+            Assert.Matches(@"Скидка SailPlay:\s+65", text);
+            Assert.Matches(@"ИТОГО с учетом программы лояльности:\s+485", text);
+        }
+
+        [Fact]
+        public void Bill_WithNoGuest_PrintsTheSelfCheckinCodeAndKeepsItsPayload_UnlessSelfCheckInIsOff()
+        {
+            var host = _fixture.Front.Host;
+            var order = _fixture.NewOrder("Суп");
+
+            var text = host.PrintBill(order.Id);
+
+            var key = $"{7:0000}{order.Number:000000}";
+            Assert.Contains($"{key.Insert(4, "#")}", text);
+            Assert.Contains(order.Id.ToString(), PayloadStore.TryGetJson(key));
+            Assert.DoesNotContain("Будет", text);
+
+            _fixture.Configure(config => config.SelfCheckInEnabled = false);
+            try
+            {
+                Assert.DoesNotContain("QR", host.PrintBill(_fixture.NewOrder("Суп").Id));
+            }
+            finally
+            {
+                _fixture.Configure(config => config.SelfCheckInEnabled = true);
+            }
+        }
+
+        [Fact]
+        public void Bill_OnThePayScreen_LeavesTheOrderAsItIs()
+        {
+            var host = _fixture.Front.Host;
+            var order = OrderWithGuestCouponAndPoints();
+            host.ShowPayScreen(order.Id);
+
+            host.PrintBill(order.Id);
+
+            order = _fixture.Front.Order(order.Id);
+            Assert.True(HasCommentProduct(order));
+            Assert.Empty(order.Payments);
+            Assert.Empty(order.Discounts);
+        }
+
+        [Fact]
+        public void Bill_WhenSailPlayRefusesTheAccount_IsStopped()
+        {
+            var host = _fixture.Front.Host;
+            var order = _fixture.NewOrder("Салат");
+            host.ScanBarcode(order.Id, "79994445566");
+            var sailPlay = SailPlayServer.Current;
+            SailPlayServer.Current = new SailPlayServer();
+            try
+            {
+                Assert.Null(host.PrintBill(order.Id));
+            }
+            finally
+            {
+                SailPlayServer.Current = sailPlay;
+            }
+
+            Assert.Equal(OrderStatus.New, _fixture.Front.Order(order.Id).Status);
+        }
+
+        [Fact]
+        public void CancelBill_PutsTheCommentProductBackAndTakesTheDiscountOff()
+        {
+            var host = _fixture.Front.Host;
+            var order = OrderWithGuestCouponAndPoints();
+            host.PrintBill(order.Id);
+
+            host.CancelBill(order.Id);
+
+            order = _fixture.Front.Order(order.Id);
+            Assert.True(HasCommentProduct(order));
+            Assert.Empty(order.Discounts);
+        }
+    }
+}
