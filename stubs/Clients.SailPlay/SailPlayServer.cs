@@ -126,6 +126,7 @@ namespace Clients.SailPlay
                 Content = json,
                 ContentType = "application/json",
                 StatusCode = HttpStatusCode.OK,
+                IsSuccessStatusCode = true,
                 ResponseStatus = ResponseStatus.Completed
             };
         }
