@@ -59,6 +59,9 @@ namespace Example
                                 front.Resolve<IOrderCouponService>().AddCoupon(order, rest, front.Host);
                             Console.WriteLine($"Промокод {rest}: {status}");
                             break;
+                        case "remove":
+                            front.Host.DeleteOrderItem(order, front.Host.GetOrderById(order.Id).Items.OfType<IOrderProductItem>().First(i => !i.Deleted && i.Product.Name == rest), front.Host.AuthenticateByPin("1111"));
+                            break;
                         case "client": front.Host.AddGuestToOrder(order.Id, rest); break;
                         case "scan": Console.WriteLine(front.Host.ScanBarcode(order.Id, rest) ? "Код принят плагином" : "Код не принят"); break;
                         case "button": Console.WriteLine(front.Host.PressOrderButton(order.Id, rest) ? "Нажата" : "Нет такой кнопки"); break;
@@ -137,6 +140,8 @@ namespace Example
                     Console.WriteLine($"  оплата {payment.Type.Name}: {payment.Sum}");
                 foreach (var discount in order.Discounts)
                     Console.WriteLine($"  скидка {discount.DiscountType.Name}: {discount.Sum}");
+                if (order is IDeliveryOrder delivery && delivery.IsProblem)
+                    Console.WriteLine($"  проблемная доставка: {delivery.ProblemComment}");
                 foreach (var id in order.CustomerIds)
                     Console.WriteLine($"  гость {front.Host.GetClientById(id).Name}");
             }

@@ -88,7 +88,7 @@ public sealed class TaskHandler : IEventsHandler
                 return;
             }
 
-            if (userData is null)
+            if (userData?.Status != Clients.SailPlay.Enums.ResponceStatus.Ok)
             {
                 SendTaskFailedWithLog(task.Id, task.Method, "Не удалось получить информацию о госте, чекин не будет выполнен");
                 return;

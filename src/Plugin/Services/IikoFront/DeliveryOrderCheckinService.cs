@@ -135,7 +135,7 @@ namespace Plugin.App.Services.IikoFront
             if(!string.IsNullOrEmpty(promocode))
             {
                 var promocodePropertyValue = _externalDataService.SafeGetExternalData(PromocodeProductRemovalStatusKey, order);
-                if(promocodePropertyValue != false.ToString())
+                if(promocodePropertyValue != false.ToString() && promocodePropertyValue != promocode)
                 {
                     needToUpdatePayments = true;
                     ApplyDeliveryPromocode(order, promocode);
@@ -220,7 +220,7 @@ namespace Plugin.App.Services.IikoFront
                 {
                     MarkDeliveryAsProblem($"Промокод {promocode} не удалось добавить.", order);
                 }
-                _externalDataService.SafeSetExternalData(PromocodeProductRemovalStatusKey, false.ToString(), order, false);
+                _externalDataService.SafeSetExternalData(PromocodeProductRemovalStatusKey, status == LoyaltySailPlayService.PromocodeStatus.Ok ? false.ToString() : promocode, order, false);
             }
             catch (System.Runtime.Remoting.RemotingException)
             {
