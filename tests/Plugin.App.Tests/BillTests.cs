@@ -131,5 +131,18 @@ namespace Plugin.App.Tests
             Assert.True(HasCommentProduct(order));
             Assert.Empty(order.Discounts);
         }
+
+        [Fact]
+        public void CancelBill_OfASplitOrder_WarnsThatSailPlayDataMayBeDistorted()
+        {
+            var host = _fixture.Front.Host;
+            var child = host.SplitByCashRegisters(_fixture.NewOrder("Салат", "Кофе").Id).First();
+            host.ShowOrderEditScreen(child.Id);
+            host.PrintBill(child.Id);
+
+            host.CancelBill(child.Id);
+
+            Assert.Contains(host.Shown, text => text.Contains("Внесение изменений в заказ может повлиять на корректность передаваемых данных в SailPlay."));
+        }
     }
 }

@@ -59,6 +59,17 @@ namespace Plugin.App.Tests
         }
 
         [Fact]
+        public void Scan_OfAQuickCheckinCode_IsLeftToTheLoyaltyDialog()
+        {
+            var order = _fixture.NewOrder("Салат");
+
+            Assert.False(_fixture.Front.Host.ScanBarcode(order.Id, "QC:79991112233"));
+
+            Assert.Empty(_fixture.Front.Order(order.Id).CustomerIds);
+            Assert.DoesNotContain(_fixture.Front.Host.Shown, text => text.Contains("'QC:79991112233' не было определено"));
+        }
+
+        [Fact]
         public void ClientOnATableOrder_IsCreatedInSailPlayOnce()
         {
             var host = _fixture.Front.Host;
