@@ -2,12 +2,9 @@ using System;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Threading.Tasks;
-using System.Windows.Threading;
 using Plugin.App.Interfaces;
 using Plugin.App.Services.SailPlay;
 using Plugin.Sdk.Wpf.Controls;
-using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
@@ -17,14 +14,12 @@ using Serilog;
 namespace Plugin.App.Wpf.ViewModels
 {
     /// <summary> Промокод без привязки к гостю </summary>
-    public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel, IDisposable
+    public class AnonymousPromocodeViewModel : DialogViewModel
     {
-        private readonly ILogger                 _logger;
         private readonly ILoyaltySailPlayService _loyaltySailPlayService;
         private readonly IOrderCouponService     _couponService;
         private readonly IOperationService       _operationService;
         private readonly IOrder                  _order;
-        private readonly CompositeDisposable     _disposables = new CompositeDisposable();
 
         private const string DefaultStatusMessage = "Введите промокод, чтобы применить его к заказу.";
 
@@ -34,13 +29,12 @@ namespace Plugin.App.Wpf.ViewModels
                                            IOperationService operationService,
                                            IOrder order,
                                            IScreen screen)
+            : base(logger, screen)
         {
-            _logger                 = logger;
             _loyaltySailPlayService = loyaltySailPlayService;
             _couponService          = couponService;
             _operationService       = operationService;
             _order                  = order;
-            HostScreen              = screen;
             StatusMessage           = DefaultStatusMessage;
 
             var canBack = this.WhenAnyValue(x => x.HostScreen.Router.NavigationStack.Count).Select(count => count > 1);
@@ -52,40 +46,12 @@ namespace Plugin.App.Wpf.ViewModels
             BackCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)).DisposeWith(_disposables);
         }
 
-        private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
-
-        public string UrlPathSegment => "AnonymousPromocodeView";
-
-        public IScreen HostScreen { get; }
+        public override string UrlPathSegment => "AnonymousPromocodeView";
 
         [Reactive] public string Promocode { get; set; }
-        [Reactive] public string StatusMessage { get; set; }
-        [Reactive] public StatusPanelState PanelState { get; set; }
 
         public ReactiveCommand<Unit, Unit> ApplyCommand { get; }
         public ReactiveCommand<Unit, Unit> BackCommand { get; }
-
-        private IObservable<Unit> Start(Action action)
-            => Observable.StartAsync(() => Task.Factory.StartNew(() => Run(action)), RxApp.MainThreadScheduler);
-
-        private void Run(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                _logger.Error(e, e.Message);
-            }
-        }
-
-        private void SetStatus(StatusPanelState state, string message)
-            => Dispatcher?.Invoke(() =>
-            {
-                PanelState    = state;
-                StatusMessage = message;
-            });
 
         private void Apply()
         {
@@ -119,14 +85,5 @@ namespace Plugin.App.Wpf.ViewModels
                     break;
             }
         }
-
-        private void NavigateBack()
-            => Dispatcher?.Invoke(() =>
-            {
-                Dispose();
-                HostScreen.Router.NavigateBack.Execute().Subscribe();
-            });
-
-        public void Dispose() => _disposables.Dispose();
     }
 }

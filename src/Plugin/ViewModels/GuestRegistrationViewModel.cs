@@ -3,14 +3,11 @@ using System.Globalization;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Threading.Tasks;
-using System.Windows.Threading;
 using Clients.SailPlay.Enums;
 using Plugin.App.Enums;
 using Plugin.App.Interfaces;
 using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.Helpers;
-using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
@@ -21,9 +18,8 @@ using Serilog;
 namespace Plugin.App.Wpf.ViewModels
 {
     /// <summary> Регистрация нового гостя в SailPlay по номеру телефона </summary>
-    public class GuestRegistrationViewModel : ReactiveObject, IRoutableViewModel, IDisposable
+    public class GuestRegistrationViewModel : DialogViewModel
     {
-        private readonly ILogger              _logger;
         private readonly IViewService         _viewService;
         private readonly ISailPlayUserService _sailPlayUserService;
         private readonly IOrderUserService    _orderUserService;
@@ -31,7 +27,6 @@ namespace Plugin.App.Wpf.ViewModels
         private readonly IOperationService    _operationService;
         private readonly IViewManager         _viewManager;
         private readonly IOrder               _order;
-        private readonly CompositeDisposable  _disposables = new CompositeDisposable();
 
         private const string DefaultStatusMessage = "Чтобы зарегистрировать гостя, введите его номер телефона.";
 
@@ -44,8 +39,8 @@ namespace Plugin.App.Wpf.ViewModels
                                           IViewManager viewManager,
                                           IOrder order,
                                           IScreen screen)
+            : base(logger, screen)
         {
-            _logger              = logger;
             _viewService         = viewService;
             _sailPlayUserService = sailPlayUserService;
             _orderUserService    = orderUserService;
@@ -53,7 +48,6 @@ namespace Plugin.App.Wpf.ViewModels
             _operationService    = operationService;
             _viewManager         = viewManager;
             _order               = order;
-            HostScreen           = screen;
             StatusMessage        = DefaultStatusMessage;
             Phone                = PhoneHelper.GetPhoneCode(CultureInfo.CurrentCulture);
 
@@ -66,40 +60,12 @@ namespace Plugin.App.Wpf.ViewModels
             BackCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)).DisposeWith(_disposables);
         }
 
-        private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
-
-        public string UrlPathSegment => "GuestRegistrationView";
-
-        public IScreen HostScreen { get; }
+        public override string UrlPathSegment => "GuestRegistrationView";
 
         [Reactive] public string Phone { get; set; }
-        [Reactive] public string StatusMessage { get; set; }
-        [Reactive] public StatusPanelState PanelState { get; set; }
 
         public ReactiveCommand<Unit, Unit> RegisterCommand { get; }
         public ReactiveCommand<Unit, Unit> BackCommand { get; }
-
-        private IObservable<Unit> Start(Action action)
-            => Observable.StartAsync(() => Task.Factory.StartNew(() => Run(action)), RxApp.MainThreadScheduler);
-
-        private void Run(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                _logger.Error(e, e.Message);
-            }
-        }
-
-        private void SetStatus(StatusPanelState state, string message)
-            => Dispatcher?.Invoke(() =>
-            {
-                PanelState    = state;
-                StatusMessage = message;
-            });
 
         private void Register()
         {
@@ -137,14 +103,5 @@ namespace Plugin.App.Wpf.ViewModels
 
             Dispatcher?.Invoke(() => _viewService.NavigateToLoyalty(HostScreen, _viewManager, _operationService, _order));
         }
-
-        private void NavigateBack()
-            => Dispatcher?.Invoke(() =>
-            {
-                Dispose();
-                HostScreen.Router.NavigateBack.Execute().Subscribe();
-            });
-
-        public void Dispose() => _disposables.Dispose();
     }
 }

@@ -3,12 +3,9 @@ using System.Globalization;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Threading.Tasks;
-using System.Windows.Threading;
 using Clients.SailPlay.Enums;
 using Plugin.App.Interfaces;
 using Plugin.Sdk.Wpf.Controls;
-using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api.Data.Orders;
@@ -17,13 +14,11 @@ using Serilog;
 namespace Plugin.App.Wpf.ViewModels
 {
     /// <summary> Бонусы и акции: гость заказа, его баллы и списание баллов </summary>
-    public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IDisposable
+    public class LoyaltyViewModel : DialogViewModel
     {
-        private readonly ILogger                 _logger;
         private readonly IOrderUserService       _orderUserService;
         private readonly ILoyaltySailPlayService _loyaltySailPlayService;
         private readonly IOrder                  _order;
-        private readonly CompositeDisposable     _disposables = new CompositeDisposable();
 
         private const string DefaultStatusMessage = "Введите количество баллов для списания.";
 
@@ -32,19 +27,18 @@ namespace Plugin.App.Wpf.ViewModels
                                 ILoyaltySailPlayService loyaltySailPlayService,
                                 IOrder order,
                                 IScreen screen)
+            : base(logger, screen)
         {
-            _logger                 = logger;
             _orderUserService       = orderUserService;
             _loyaltySailPlayService = loyaltySailPlayService;
             _order                  = order;
-            HostScreen              = screen;
             StatusMessage           = "Получение информации о госте и баллах.";
 
             var canBack = this.WhenAnyValue(x => x.HostScreen.Router.NavigationStack.Count).Select(count => count > 1);
 
             LoadCommand        = ReactiveCommand.CreateFromObservable(() => Start(Load));
             WriteOffCommand    = ReactiveCommand.CreateFromObservable(() => Start(WriteOff));
-            ToPayCommand       = ReactiveCommand.CreateFromObservable(() => Start(ToPay));
+            ToPayCommand       = ReactiveCommand.CreateFromObservable(() => Start(CloseWindow));
             BackCommand        = ReactiveCommand.CreateFromObservable(() => Start(NavigateBack), canBack);
 
             foreach (var command in new[] { LoadCommand, WriteOffCommand, ToPayCommand, BackCommand })
@@ -53,11 +47,7 @@ namespace Plugin.App.Wpf.ViewModels
             LoadCommand.Execute().Subscribe().DisposeWith(_disposables);
         }
 
-        private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
-
-        public string UrlPathSegment => "LoyaltyView";
-
-        public IScreen HostScreen { get; }
+        public override string UrlPathSegment => "LoyaltyView";
 
         [Reactive] public string GuestName { get; set; }
         [Reactive] public string GuestPhone { get; set; }
@@ -65,35 +55,11 @@ namespace Plugin.App.Wpf.ViewModels
         [Reactive] public decimal PointsMax { get; set; }
         [Reactive] public decimal ProvisionalPoints { get; set; }
         [Reactive] public string PointsToSpend { get; set; }
-        [Reactive] public string StatusMessage { get; set; }
-        [Reactive] public StatusPanelState PanelState { get; set; }
 
         public ReactiveCommand<Unit, Unit> LoadCommand { get; }
         public ReactiveCommand<Unit, Unit> WriteOffCommand { get; }
         public ReactiveCommand<Unit, Unit> ToPayCommand { get; }
         public ReactiveCommand<Unit, Unit> BackCommand { get; }
-
-        private IObservable<Unit> Start(Action action)
-            => Observable.StartAsync(() => Task.Factory.StartNew(() => Run(action)), RxApp.MainThreadScheduler);
-
-        private void Run(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                _logger.Error(e, e.Message);
-            }
-        }
-
-        private void SetStatus(StatusPanelState state, string message)
-            => Dispatcher?.Invoke(() =>
-            {
-                PanelState    = state;
-                StatusMessage = message;
-            });
 
         private void Load()
         {
@@ -161,27 +127,5 @@ namespace Plugin.App.Wpf.ViewModels
                 SetStatus(StatusPanelState.Error, "Не удалось списать баллы.");
             }
         }
-
-        private void ToPay()
-            => Dispatcher?.Invoke(() =>
-            {
-                try
-                {
-                    (HostScreen as AppRouterScreen)?.View.Close();
-                }
-                finally
-                {
-                    Dispose();
-                }
-            });
-
-        private void NavigateBack()
-            => Dispatcher?.Invoke(() =>
-            {
-                Dispose();
-                HostScreen.Router.NavigateBack.Execute().Subscribe();
-            });
-
-        public void Dispose() => _disposables.Dispose();
     }
 }

@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Threading.Tasks;
-using System.Windows.Threading;
 using Clients.SailPlay.Enums;
 using Plugin.App.Enums;
 using Plugin.App.Interfaces;
@@ -12,7 +10,6 @@ using Plugin.App.Models.Configs;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.Helpers;
-using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
@@ -23,9 +20,8 @@ using Serilog;
 namespace Plugin.App.Wpf.ViewModels
 {
     /// <summary> Выдача новой карты: гость SailPlay с телефоном и номером карты </summary>
-    public class NewCardViewModel : ReactiveObject, IRoutableViewModel, IDisposable
+    public class NewCardViewModel : DialogViewModel
     {
-        private readonly ILogger              _logger;
         private readonly IViewService         _viewService;
         private readonly ISailPlayUserService _sailPlayUserService;
         private readonly IOrderUserService    _orderUserService;
@@ -34,7 +30,6 @@ namespace Plugin.App.Wpf.ViewModels
         private readonly IViewManager         _viewManager;
         private readonly IOrder               _order;
         private readonly string               _rangeCountCharCardNumber;
-        private readonly CompositeDisposable  _disposables = new CompositeDisposable();
 
         private const string DefaultStatusMessage = "Чтобы выдать гостю карту, введите его номер телефона и номер карты.";
 
@@ -48,8 +43,8 @@ namespace Plugin.App.Wpf.ViewModels
                                 IViewManager viewManager,
                                 IOrder order,
                                 IScreen screen)
+            : base(logger, screen)
         {
-            _logger                   = logger;
             _viewService              = viewService;
             _sailPlayUserService      = sailPlayUserService;
             _orderUserService         = orderUserService;
@@ -58,7 +53,6 @@ namespace Plugin.App.Wpf.ViewModels
             _viewManager              = viewManager;
             _order                    = order;
             _rangeCountCharCardNumber = configurationService.Get().RangeCountCharCardNumber;
-            HostScreen                = screen;
             StatusMessage             = DefaultStatusMessage;
             Phone                     = PhoneHelper.GetPhoneCode(CultureInfo.CurrentCulture);
 
@@ -71,41 +65,13 @@ namespace Plugin.App.Wpf.ViewModels
             BackCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)).DisposeWith(_disposables);
         }
 
-        private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
-
-        public string UrlPathSegment => "NewCardView";
-
-        public IScreen HostScreen { get; }
+        public override string UrlPathSegment => "NewCardView";
 
         [Reactive] public string Phone { get; set; }
         [Reactive] public string Card { get; set; }
-        [Reactive] public string StatusMessage { get; set; }
-        [Reactive] public StatusPanelState PanelState { get; set; }
 
         public ReactiveCommand<Unit, Unit> IssueCardCommand { get; }
         public ReactiveCommand<Unit, Unit> BackCommand { get; }
-
-        private IObservable<Unit> Start(Action action)
-            => Observable.StartAsync(() => Task.Factory.StartNew(() => Run(action)), RxApp.MainThreadScheduler);
-
-        private void Run(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                _logger.Error(e, e.Message);
-            }
-        }
-
-        private void SetStatus(StatusPanelState state, string message)
-            => Dispatcher?.Invoke(() =>
-            {
-                PanelState    = state;
-                StatusMessage = message;
-            });
 
         private void IssueCard()
         {
@@ -150,14 +116,5 @@ namespace Plugin.App.Wpf.ViewModels
 
             Dispatcher?.Invoke(() => _viewService.NavigateToLoyalty(HostScreen, _viewManager, _operationService, _order));
         }
-
-        private void NavigateBack()
-            => Dispatcher?.Invoke(() =>
-            {
-                Dispose();
-                HostScreen.Router.NavigateBack.Execute().Subscribe();
-            });
-
-        public void Dispose() => _disposables.Dispose();
     }
 }

@@ -4,14 +4,11 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
-using System.Windows.Threading;
 using Clients.SailPlay.Models;
 using Newtonsoft.Json;
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Controls;
-using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Serilog;
@@ -19,20 +16,17 @@ using Serilog;
 namespace Plugin.App.Wpf.ViewModels
 {
     /// <summary> Окно настроек плагина SailPlay </summary>
-    public class SailPlayConfigViewModel : ReactiveObject, IRoutableViewModel, IDisposable
+    public class SailPlayConfigViewModel : DialogViewModel
     {
-        private readonly ILogger                                          _logger;
         private readonly RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
         private readonly SailPlayPluginConfig                             _config;
-        private readonly CompositeDisposable                              _disposables = new CompositeDisposable();
 
         private const string DefaultStatusMessage = "Измените настройки и нажмите «Сохранить».";
 
         public SailPlayConfigViewModel(ILogger logger, RemoteConfigurationService<SailPlayPluginConfig> configurationService, IScreen screen)
+            : base(logger, screen)
         {
-            _logger               = logger;
             _configurationService = configurationService;
-            HostScreen            = screen;
             StatusMessage         = DefaultStatusMessage;
 
             _config = configurationService.Get();
@@ -56,17 +50,13 @@ namespace Plugin.App.Wpf.ViewModels
             SourcesForSending            = string.Join(", ", rule.SourcesForSendig ?? Enumerable.Empty<string>());
 
             SaveCommand  = ReactiveCommand.CreateFromObservable(() => Start(Save));
-            CloseCommand = ReactiveCommand.CreateFromObservable(() => Start(Close));
+            CloseCommand = ReactiveCommand.CreateFromObservable(() => Start(CloseWindow));
 
             SaveCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)).DisposeWith(_disposables);
             CloseCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)).DisposeWith(_disposables);
         }
 
-        private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
-
-        public string UrlPathSegment => "SailPlayConfigView";
-
-        public IScreen HostScreen { get; }
+        public override string UrlPathSegment => "SailPlayConfigView";
 
         [Reactive] public string Server { get; set; }
         [Reactive] public string StoreDepartmentId { get; set; }
@@ -84,34 +74,15 @@ namespace Plugin.App.Wpf.ViewModels
         [Reactive] public bool SendingDeliveryOrders { get; set; }
         [Reactive] public bool SendingDeliveryWithoutSource { get; set; }
         [Reactive] public string SourcesForSending { get; set; }
-        [Reactive] public string StatusMessage { get; set; }
-        [Reactive] public StatusPanelState PanelState { get; set; }
 
         public ReactiveCommand<Unit, Unit> SaveCommand { get; }
         public ReactiveCommand<Unit, Unit> CloseCommand { get; }
 
-        private IObservable<Unit> Start(Action action)
-            => Observable.StartAsync(() => Task.Factory.StartNew(() => Run(action)), RxApp.MainThreadScheduler);
-
-        private void Run(Action action)
+        protected override void OnError(Exception e)
         {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                _logger.Error(e, e.Message);
-                SetStatus(StatusPanelState.Error, "Не удалось сохранить настройки.");
-            }
+            base.OnError(e);
+            SetStatus(StatusPanelState.Error, "Не удалось сохранить настройки.");
         }
-
-        private void SetStatus(StatusPanelState state, string message)
-            => Dispatcher?.Invoke(() =>
-            {
-                PanelState    = state;
-                StatusMessage = message;
-            });
 
         private void Save()
         {
@@ -164,22 +135,7 @@ namespace Plugin.App.Wpf.ViewModels
 
             _configurationService.Save(config);
             _logger.Information("Настройки SailPlay сохранены");
-            Close();
+            CloseWindow();
         }
-
-        private void Close()
-            => Dispatcher?.Invoke(() =>
-            {
-                try
-                {
-                    (HostScreen as AppRouterScreen)?.View.Close();
-                }
-                finally
-                {
-                    Dispose();
-                }
-            });
-
-        public void Dispose() => _disposables.Dispose();
     }
 }
