@@ -32,7 +32,7 @@ namespace Plugin.App
             builder.RegisterType<QuickCheckinService>().As<IQuickCheckinService>().SingleInstance();
             builder.RegisterType<DeliveryOrderCheckinService>().As<IDeliveryOrderCheckinService>().SingleInstance();
             builder.RegisterType<ViewService>().As<IViewService>().SingleInstance();
-            builder.RegisterType<SimpleResourceService>().SingleInstance();
+            builder.RegisterType<SimpleResourceService>();
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(type => type.Name.EndsWith("ViewModel")));
             builder.RegisterType<DiagnosticService>().As<IDiagnosticService>().SingleInstance();
             builder.RegisterType<OrderService>().As<IOrderService>().SingleInstance().AutoActivate();

@@ -1,5 +1,7 @@
-// Stand-in for the maker's Plugin.Sdk.Wpf router window: a WPF window whose content follows its ReactiveUI router.
+// Stand-in for the maker's Plugin.Sdk.Wpf router window: a WPF window whose content follows its ReactiveUI router; its dispatcher is RxApp's main thread.
 using System;
+using System.Linq;
+using System.Reactive.Concurrency;
 using System.Windows;
 using ReactiveUI;
 
@@ -16,8 +18,15 @@ namespace Plugin.Sdk.Wpf.ViewModels
                 WindowStartupLocation = WindowStartupLocation.CenterScreen,
                 ResizeMode = ResizeMode.NoResize
             };
+            // Как ReactiveUI.WPF: команды и уведомления экранов — в потоке этого окна.
+            RxApp.MainThreadScheduler = new DispatcherScheduler(View.Dispatcher);
             var subscription = Router.CurrentViewModel.Subscribe(vm => View.Dispatcher.Invoke(() => View.Content = ResolveView(vm)));
-            View.Closed += (_, _) => subscription.Dispose();
+            View.Closed += (_, _) =>
+            {
+                subscription.Dispose();
+                foreach (var viewModel in Router.NavigationStack.OfType<IDisposable>().ToList())
+                    viewModel.Dispose();
+            };
         }
 
         public RoutingState Router { get; } = new RoutingState();

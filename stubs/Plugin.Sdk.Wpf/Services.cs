@@ -1,11 +1,10 @@
 // Stand-in for the maker's Plugin.Sdk.Wpf dialog and resource services: written from the plug-in's calls (no WPF window in the dialogs).
 using System;
-using System.IO;
 using System.Reactive.Subjects;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using Plugin.Sdk.Wpf.Interfaces;
+using Resto.Front.Api;
 using Resto.Front.Api.UI;
 
 namespace Plugin.Sdk.Wpf.Interfaces
@@ -34,46 +33,47 @@ namespace Plugin.Sdk.Wpf.Services
             => _viewManager.ShowOkPopup(title, string.IsNullOrEmpty(button) ? text : $"{text}\n[{button}]");
     }
 
-    /// Штрихкоды, отсканированные при открытом диалоге плагина.
+    /// Штрихкоды, отсканированные при открытом диалоге плагина: код с экрана заказа, который не взял обработчик плагина,
+    /// уходит диалогу, пока тот слушает.
     public class DialogNotifyService : IDialogNotifyService, IDisposable
     {
         private readonly Subject<string> _scanned = new Subject<string>();
+        private readonly IDisposable _subscription;
+
+        public DialogNotifyService(INotificationService notificationService)
+            => _subscription = notificationService.OrderEditBarcodeScanned.Subscribe(arg => NotifyBarcodeScanned(arg.barcode));
 
         public IObservable<string> BarcodeScanned => _scanned;
 
-        public void NotifyBarcodeScanned(string barcode) => _scanned.OnNext(barcode);
+        public bool NotifyBarcodeScanned(string barcode)
+        {
+            if (!_scanned.HasObservers)
+                return false;
+            _scanned.OnNext(barcode);
+            return true;
+        }
 
-        public void Dispose() => _scanned.Dispose();
+        public void Dispose()
+        {
+            _subscription.Dispose();
+            _scanned.Dispose();
+        }
     }
 
-    /// Светлые или тёмные ресурсы (несколько кистей) в Application.Current.Resources.
+    /// Светлые или тёмные кисти для окна плагина (у плагинов iikoFront нет WPF Application).
     public abstract class ResourceService
     {
         protected abstract bool IsDarkTheme { get; }
 
-        public void Load()
-        {
-            try
-            {
-                Apply(IsDarkTheme);
-            }
-            catch (Exception e) when (e is FileNotFoundException || e is TypeLoadException)
-            {
-                // WPF нет (Mono): загружать некуда.
-            }
-        }
+        private (uint background, uint foreground) _colors;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void Apply(bool dark)
+        public void Load() => _colors = IsDarkTheme ? (0x1E1E1Eu, 0xF0F0F0u) : (0xFFFFFFu, 0x1E1E1Eu);
+
+        /// Кисти в ресурсы окна.
+        public void ApplyTo(FrameworkElement element)
         {
-            var app = Application.Current;
-            app?.Dispatcher.Invoke(() =>
-            {
-                app.Resources["BackgroundBrush"] = Brush(dark ? 0x1E1E1Eu : 0xFFFFFFu);
-                app.Resources["ForegroundBrush"] = Brush(dark ? 0xF0F0F0u : 0x1E1E1Eu);
-                app.Resources["BorderBrush"] = Brush(dark ? 0x3C3C3Cu : 0xD0D0D0u);
-                app.Resources["AccentBrush"] = Brush(dark ? 0x4CA3FFu : 0x0067C0u);
-            });
+            element.Resources["BackgroundBrush"] = Brush(_colors.background);
+            element.Resources["ForegroundBrush"] = Brush(_colors.foreground);
         }
 
         private static SolidColorBrush Brush(uint rgb)

@@ -131,6 +131,8 @@ namespace Plugin.Sdk
                 Keep(handler);
             foreach (var type in precreation.Where(t => _instances.All(i => i.GetType() != t)))
                 Keep(Create(type));
+            // После обработчиков плагина: диалогу достаются только коды, которые они не взяли.
+            Keep(_scope.Resolve<DialogNotifyService>());
         }
 
         private IComponentRegistration FindRootRegistration(Type type)

@@ -1,4 +1,4 @@
-// Stand-in for ReactiveUI.Fody's [Reactive]: the attribute only; without Fody such properties raise no change notifications (accepted: WPF doesn't run here).
+// Stand-in for ReactiveUI.Fody's [Reactive] attribute: stubs/ReactiveUI.Fody (the weaver) makes such a property's setter notify.
 using System;
 
 namespace ReactiveUI.Fody.Helpers

@@ -23,6 +23,7 @@ namespace Plugin.App.Services
     public sealed class ViewService : IViewService
     {
         private readonly ILifetimeScope _scope;
+        private int _viewsRegistered;
 
         public ViewService(ILifetimeScope scope)
         {
@@ -104,9 +105,11 @@ namespace Plugin.App.Services
 
         private void ShowWindow(Action<AppRouterScreen, Action<Exception>> navigate, Action<Exception> onError)
         {
-            _scope.Resolve<SimpleResourceService>();
-            Locator.CurrentMutable.RegisterViewsForViewModels(typeof(ViewService).Assembly);
+            var resources = _scope.Resolve<SimpleResourceService>();
+            if (Interlocked.Exchange(ref _viewsRegistered, 1) == 0)
+                Locator.CurrentMutable.RegisterViewsForViewModels(typeof(ViewService).Assembly);
             var screen = new AppRouterScreen("SailPlay");
+            resources.ApplyTo(screen.View);
             navigate(screen, onError);
             screen.View.ShowDialog();
         }

@@ -51,6 +51,7 @@ namespace Plugin.App.Interfaces
         LoyaltySailPlayService.PromocodeStatus CheckPromocode(string promocode, string phone = null);
         DeletedPurchaseResponceContent DeleteOrder(IOrder order);
         PurchaseResponceContent SendOrder(IOrder order);
+        List<PreferenceItem> GetPreference(KeyValuePair<UserIdParam, object> userIdParam);
     }
 
     /// <summary> Гости SailPlay </summary>
