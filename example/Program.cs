@@ -85,9 +85,9 @@ namespace Example
                             break;
                         case "task":
                             var terminal = front.Resolve<LocalTerminalService>();
-                            terminal.CreateTask(words[1], rest.Substring(words[1].Length).Trim());
-                            var completion = terminal.Completions.Last();
-                            Console.WriteLine($"Задача {completion.Method}: {completion.Status} {completion.ResultJson}");
+                            var taskId = terminal.CreateTask(words[1], rest.Substring(words[1].Length).Trim());
+                            var completion = terminal.Completions.LastOrDefault(c => c.TaskId == taskId);
+                            Console.WriteLine(completion == null ? $"Задача {words[1]}: ответ не пришёл" : $"Задача {completion.Method}: {completion.Status} {completion.ResultJson}");
                             break;
                         case "payload": Console.WriteLine(PayloadStore.TryGetJson(rest) ?? "Нет такого payload"); break;
                         case "diag":
@@ -150,6 +150,10 @@ namespace Example
                 Console.WriteLine($"SailPlay: {guest.FirstName} {guest.Phone} {guest.Card}: {guest.Points} баллов, теги: {string.Join(",", guest.Tags)}");
             foreach (var purchase in front.SailPlay.Purchases)
                 Console.WriteLine($"SailPlay покупка {purchase.OrderNum}: списано {purchase.PointsSpent}, начислено {purchase.PointsEarned}");
+            foreach (var category in front.SailPlay.Categories)
+                Console.WriteLine($"SailPlay категория {category.Sku}: {category.Name}");
+            foreach (var product in front.SailPlay.Products)
+                Console.WriteLine($"SailPlay товар {product.Sku}: {product.Name}, категория {product.ParentSku ?? "нет"}");
         }
     }
 }

@@ -16,11 +16,13 @@ namespace Plugin.App.Tests
 
         public BillTests(PluginFixture fixture) => _fixture = fixture;
 
-        /// <summary> Салат and two Кофе (650), Анна checked in, the coupon SUMMER (10%) and 100 points put to spending. </summary>
+        /// <summary> Анна checked in first (the comment product is item 1), then Салат and two Кофе (650), the coupon SUMMER (10%) and 100 points put to spending. </summary>
         private IOrder OrderWithGuestCouponAndPoints()
         {
-            var order = _fixture.NewOrder("Салат", "Кофе", "Кофе");
+            var order = _fixture.NewOrder();
             _fixture.Front.Host.ScanBarcode(order.Id, "79991112233");
+            foreach (var product in new[] { "Салат", "Кофе", "Кофе" })
+                _fixture.Front.Host.AddOrderItem(order.Id, _fixture.Front.Host.GetProductsByHostRestraunt().First(p => p.Name == product));
             _fixture.Front.Resolve<IOrderCouponService>().AddCoupon(order, "SUMMER", _fixture.Front.Host);
             _fixture.Front.Resolve<ILoyaltySailPlayService>().AddProvisionalPoints(100, order);
             return order;
@@ -34,6 +36,7 @@ namespace Plugin.App.Tests
         {
             var host = _fixture.Front.Host;
             var order = OrderWithGuestCouponAndPoints();
+            _fixture.Front.Resolve<ILoyaltySailPlayService>().GetCalc(order); // made with the comment product on the order, taken from the cache at the bill
 
             Assert.NotNull(host.PrintBill(order.Id));
 
@@ -41,6 +44,7 @@ namespace Plugin.App.Tests
             Assert.False(HasCommentProduct(order));
             Assert.Equal(100, order.Payments.Single(p => p.Type.Name == SailPlayConstants.PointsPaymentTypeName).Sum);
             Assert.Equal(65, order.Discounts.Single(d => d.DiscountType.Name == SailPlayConstants.DiscountTypeName).Sum);
+            Assert.Equal(new[] { 315m, 135m, 135m }, order.Items.OfType<IOrderProductItem>().Where(item => !item.Deleted).Select(item => item.ResultSum));
             Assert.Equal(100, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-spent-bonuses")));
             Assert.Equal(24, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-earned-bonuses")));
             Assert.Equal(65, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-discount-amount")));

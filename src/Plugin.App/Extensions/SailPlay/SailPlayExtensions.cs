@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Clients.SailPlay.Models;
+using Plugin.App.Constants;
 using Plugin.App.Models;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Orders;
@@ -21,7 +22,7 @@ namespace Plugin.App.Extensions.SailPlay
 
         /// <summary> Позиции заказа, которые уходят в корзину SailPlay, по порядку номеров корзины </summary>
         public static List<IOrderProductItem> GetCartItems(this IEnumerable<IOrderRootItem> items) =>
-            items.OfType<IOrderProductItem>().Where(item => !item.Deleted).ToList();
+            items.OfType<IOrderProductItem>().Where(item => !item.Deleted && item.Product.Name != SailPlayConstants.CommentProductName).ToList();
 
         /// <summary> Корзина SailPlay; скидка SailPlay возвращается в цену позиции, чтобы не учесть ее дважды </summary>
         public static List<CartItem> GetCart(this IEnumerable<IOrderRootItem> items, ProductSendSettings settings, IReadOnlyDictionary<Guid, decimal> discountSumByOrderItemId)
