@@ -52,22 +52,17 @@ namespace Clients.Payload
     {
         private sealed class Entry
         {
-            public SetPayloadModel Model;
             public string Json;
             public DateTime ExpiresAt;
         }
 
         private static readonly Dictionary<string, Entry> Entries = new Dictionary<string, Entry>();
 
-        public static Func<DateTime> Clock { get; set; } = () => DateTime.UtcNow;
-
         internal static void Set(string key, SetPayloadModel model)
         {
-            var entry = new Entry { Model = model, Json = JsonConvert.SerializeObject(model), ExpiresAt = Clock().AddSeconds(model.Expiration) };
+            var entry = new Entry { Json = JsonConvert.SerializeObject(model), ExpiresAt = DateTime.UtcNow.AddSeconds(model.Expiration) };
             lock (Entries) Entries[key] = entry;
         }
-
-        public static SetPayloadModel TryGet(string key) => Live(key)?.Model;
 
         public static string TryGetJson(string key) => Live(key)?.Json;
 
@@ -77,7 +72,7 @@ namespace Clients.Payload
             {
                 if (key == null || !Entries.TryGetValue(key, out var entry))
                     return null;
-                if (entry.ExpiresAt > Clock())
+                if (entry.ExpiresAt > DateTime.UtcNow)
                     return entry;
                 Entries.Remove(key);
                 return null;

@@ -87,8 +87,6 @@ namespace Clients.SailPlay.Models
         public bool CanBeApplied { get; set; }
         public decimal DiscountPercent { get; set; }
         public List<MarketingAction> PossibleMarketingAction { get; set; } = new List<MarketingAction>();
-        // phone or card of the only guest it is for; null: any guest
-        [Newtonsoft.Json.JsonIgnore] public string Owner { get; set; }
     }
 
     public class MarketingAction
@@ -133,8 +131,6 @@ namespace Clients.SailPlay.ResponceContent
     public class DeletedPurchaseResponceContent : BaseResponceContent
     {
         public string OrderNum { get; set; }
-        public decimal PointsReturned { get; set; }
-        public decimal PointsTakenBack { get; set; }
     }
 
     public class DepartmentsResponceContent : BaseResponceContent { public List<Department> Departments { get; set; } }
@@ -143,7 +139,7 @@ namespace Clients.SailPlay.ResponceContent
 
     public class LoginResponceContent : BaseResponceContent { public string Token { get; set; } }
 
-    public class BasketResponceContent : BaseResponceContent { public BasketItem Item { get; set; } }
+    public class BasketResponceContent : BaseResponceContent { }
 }
 
 namespace Clients.SailPlay.Interfaces

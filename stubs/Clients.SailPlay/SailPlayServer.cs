@@ -31,14 +31,9 @@ namespace Clients.SailPlay
     public class Purchase
     {
         public string OrderNum { get; set; }
-        public string UserPhone { get; set; }
-        public string UserCard { get; set; }
-        public string[] Coupons { get; set; }
-        public object Attributes { get; set; }
         public Cart Cart { get; set; }
         public decimal PointsSpent { get; set; }
         public decimal PointsEarned { get; set; }
-        public DateTime Date { get; set; }
         [JsonIgnore] public Guest Guest { get; set; }
     }
 
@@ -145,8 +140,8 @@ namespace Clients.SailPlay
                 return Error<BasketResponceContent>(ResponceStatusCode.ITEM_NOT_FOUND, $"{what} with sku {sku} not found");
             if (!string.IsNullOrWhiteSpace(parentSku) && !_categories.ContainsKey(parentSku))
                 return Error<BasketResponceContent>(ResponceStatusCode.ITEM_NOT_FOUND, $"Category with sku {parentSku} not found");
-            var item = items[sku] = new BasketItem { Sku = sku, Name = name, ParentSku = string.IsNullOrWhiteSpace(parentSku) ? null : parentSku };
-            return new BasketResponceContent { Item = item };
+            items[sku] = new BasketItem { Sku = sku, Name = name, ParentSku = string.IsNullOrWhiteSpace(parentSku) ? null : parentSku };
+            return new BasketResponceContent();
         }
 
         internal CalcData Calc(Dictionary<CalcParam, object> calcParams)
@@ -170,12 +165,10 @@ namespace Clients.SailPlay
                 return Error<PurchaseResponceContent>(ResponceStatusCode.PURCHASE_ALREADY_EXISTS, $"Purchase with order_num {orderNum} already exist");
             if (!TryGetGuest(user, out var guest))
                 return Error<PurchaseResponceContent>(ResponceStatusCode.USER_NOT_FOUND, "User not found");
-            var coupons = ToStrings(Get(CreatePurchaseParam.CouponsParam));
-            var cart = Calculate(Get(CreatePurchaseParam.ProductsParam), coupons, Get(CreatePurchaseParam.TotalParam), guest);
+            var cart = Calculate(Get(CreatePurchaseParam.ProductsParam), ToStrings(Get(CreatePurchaseParam.CouponsParam)), Get(CreatePurchaseParam.TotalParam), guest);
             var purchase = new Purchase
             {
-                OrderNum = orderNum, UserPhone = guest?.Phone, UserCard = guest?.Card, Guest = guest, Coupons = coupons,
-                Attributes = Get(CreatePurchaseParam.Attributes), Cart = cart, Date = DateTime.Now,
+                OrderNum = orderNum, Guest = guest, Cart = cart,
                 PointsSpent = cart.Positions.Sum(p => p.DiscountPoints), PointsEarned = cart.TotalPoints
             };
             if (guest != null)
@@ -191,27 +184,21 @@ namespace Clients.SailPlay
             _purchases.Remove(orderNum);
             if (purchase.Guest != null)
                 purchase.Guest.Points += purchase.PointsSpent - purchase.PointsEarned;
-            return new DeletedPurchaseResponceContent { OrderNum = orderNum, PointsReturned = purchase.PointsSpent, PointsTakenBack = purchase.PointsEarned };
+            return new DeletedPurchaseResponceContent { OrderNum = orderNum };
         }
 
         internal PromocodesResponceContent GetPromocodesForUser(KeyValuePair<UserIdParam, object> user)
         {
             if (!TryGetGuest(user, out var guest) || guest == null)
                 return Error<PromocodesResponceContent>(ResponceStatusCode.USER_NOT_FOUND, "User not found");
-            return new PromocodesResponceContent { Promocodes = _promocodes.Values.Where(p => IsApplicable(p, guest)).ToList() };
+            return new PromocodesResponceContent { Promocodes = _promocodes.Values.Where(p => p.CanBeApplied).ToList() };
         }
 
-        internal PromocodesResponceContent SearchPromocode(string number, KeyValuePair<UserIdParam, object> user)
+        internal PromocodesResponceContent SearchPromocode(string number)
         {
             if (number == null || !_promocodes.TryGetValue(number, out var promocode))
                 return Error<PromocodesResponceContent>(ResponceStatusCode.PROMOCODE_NOT_FOUND, $"Promocode {number} not found");
-            TryGetGuest(user, out var guest);
-            var answer = new Promocode
-            {
-                Number = promocode.Number, DiscountPercent = promocode.DiscountPercent,
-                CanBeApplied = IsApplicable(promocode, guest), PossibleMarketingAction = promocode.PossibleMarketingAction
-            };
-            return new PromocodesResponceContent { Promocodes = new List<Promocode> { answer } };
+            return new PromocodesResponceContent { Promocodes = new List<Promocode> { promocode } };
         }
 
         internal UserData GetUser(KeyValuePair<UserIdParam, object> user, Action<Guest> change = null)
@@ -239,7 +226,7 @@ namespace Clients.SailPlay
             var items = products == null ? new List<CartItem>()
                 : products as IEnumerable<CartItem> ?? JToken.FromObject(products).ToObject<List<CartItem>>();
             var percents = coupons
-                .Select(c => _promocodes.TryGetValue(c, out var p) && IsApplicable(p, guest) ? Math.Min(p.DiscountPercent, 100) : 0)
+                .Select(c => _promocodes.TryGetValue(c, out var p) && p.CanBeApplied ? Math.Min(p.DiscountPercent, 100) : 0)
                 .Where(pct => pct > 0).ToList();
             var positions = items.Select(i => new CartPosition
             {
@@ -287,10 +274,6 @@ namespace Clients.SailPlay
                 : _guests.FirstOrDefault(g => g.Phone != null && g.Phone == NormalizePhone(id));
         }
 
-        private static bool IsApplicable(Promocode promocode, Guest guest) =>
-            promocode.CanBeApplied && (promocode.Owner == null || guest != null
-                && (guest.Card == promocode.Owner || guest.Phone != null && guest.Phone == NormalizePhone(promocode.Owner)));
-
         private static string[] ToStrings(object value) => value == null ? new string[0]
             : value is string s ? new[] { s }
             : (value as IEnumerable<string> ?? JToken.FromObject(value).ToObject<string[]>()).Where(c => !string.IsNullOrWhiteSpace(c)).ToArray();
@@ -307,14 +290,14 @@ namespace Clients.SailPlay
 
     public abstract class SailPlayClient
     {
-        protected SailPlayClient(SailPlayConfig sailPlayConfig) => Config = sailPlayConfig;
+        private readonly SailPlayConfig _config;
 
-        public SailPlayConfig Config { get; }
+        protected SailPlayClient(SailPlayConfig sailPlayConfig) => _config = sailPlayConfig;
 
         protected RestResponse<T> Send<T>(Func<SailPlayServer, Department, T> work) where T : BaseResponceContent, new()
         {
             var server = SailPlayServer.Current;
-            return server.Handle(Config, department => work(server, department));
+            return server.Handle(_config, department => work(server, department));
         }
     }
 
@@ -356,7 +339,7 @@ namespace Clients.SailPlay
             Send((s, d) => s.GetPromocodesForUser(user));
 
         public RestResponse<PromocodesResponceContent> SearchPromocode(string promocode, KeyValuePair<UserIdParam, object> user = default) =>
-            Send((s, d) => s.SearchPromocode(promocode, user));
+            Send((s, d) => s.SearchPromocode(promocode));
     }
 
     public class LoginClient : SailPlayClient, ILoginClient

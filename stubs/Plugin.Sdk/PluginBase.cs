@@ -6,8 +6,6 @@ using System.Linq;
 using System.Reflection;
 using Autofac;
 using Autofac.Builder;
-using Autofac.Core;
-using Autofac.Core.Resolving;
 using Clients.Payload;
 using Clients.Payload.Interfaces;
 using FluentValidation;
@@ -22,6 +20,7 @@ using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.Services;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Data.View;
 using Resto.Front.Api.UI;
 using Serilog;
 using TerminalMonitoring.Sdk;
@@ -38,6 +37,7 @@ namespace Plugin.Sdk
         private readonly List<object> _instances = new List<object>();
         private readonly List<IDisposable> _paymentSystems = new List<IDisposable>();
         private ILifetimeScope _scope;
+        private IDisposable _screenSubscription;
         private ILogger _logger;
 
         protected PluginBase(IZalreriaContext context)
@@ -68,6 +68,9 @@ namespace Plugin.Sdk
             };
             var appCache = new CachingService();
             appCache.Add(GeneralTerminalInfo.CacheKey, terminalInfo, new MemoryCacheEntryOptions());
+            // Текущий экран хоста: имя его интерфейса без «I» (OrderEditScreen, OrderPayScreen, …).
+            _screenSubscription = Context.Notifications.ScreenChanged.Subscribe(screen => appCache.Add("current-iiko-screen",
+                screen.GetType().GetInterfaces().Where(i => i != typeof(IScreen) && typeof(IScreen).IsAssignableFrom(i)).Select(i => i.Name.Substring(1)).FirstOrDefault() ?? "Screen"));
             RegisterHostServices(terminalInfo, appCache);
 
             Container = containerBuilder.Build();
@@ -121,7 +124,7 @@ namespace Plugin.Sdk
                 var registrar = new PluginEventsRegistrar(builder);
                 foreach (var register in events)
                     register(registrar, Container);
-                foreach (var type in precreation.Where(t => !registrar.MappedTypes.Contains(t) && FindRootRegistration(t) == null))
+                foreach (var type in precreation.Where(t => !registrar.MappedTypes.Contains(t)))
                     builder.RegisterType(type).AsSelf().SingleInstance();
             });
 
@@ -130,24 +133,9 @@ namespace Plugin.Sdk
             foreach (var handler in _scope.Resolve<IEnumerable<TerminalService.Sdk.EventsHandlers.IEventsHandler>>())
                 Keep(handler);
             foreach (var type in precreation.Where(t => _instances.All(i => i.GetType() != t)))
-                Keep(Create(type));
+                Keep(_scope.Resolve(type));
             // После обработчиков плагина: диалогу достаются только коды, которые они не взяли.
             Keep(_scope.Resolve<DialogNotifyService>());
-        }
-
-        private IComponentRegistration FindRootRegistration(Type type)
-            => Container.ComponentRegistry.Registrations.FirstOrDefault(r => r.Activator.LimitType == type);
-
-        private object Create(Type type)
-        {
-            var registration = FindRootRegistration(type);
-            if (registration == null)
-                return _scope.Resolve(type);
-
-            // Тип зарегистрирован плагином (например, только под интерфейсом): создаём именно эту регистрацию.
-            var service = registration.Services.First(s => s is IServiceWithType);
-            var serviceRegistration = Container.ComponentRegistry.ServiceRegistrationsFor(service).First(s => s.Registration == registration);
-            return _scope.ResolveComponent(new ResolveRequest(service, serviceRegistration, Enumerable.Empty<Parameter>()));
         }
 
         private void Keep(object instance)
@@ -164,6 +152,7 @@ namespace Plugin.Sdk
             foreach (var disposable in _paymentSystems.Concat(Enumerable.Reverse(_instances).OfType<IDisposable>()).ToList())
                 disposable.Dispose();
             _paymentSystems.Clear();
+            _screenSubscription?.Dispose();
             _instances.Clear();
             if (ReferenceEquals(Log.Logger, _logger))
                 Log.Logger = Serilog.Core.Logger.None;

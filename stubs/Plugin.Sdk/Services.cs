@@ -26,12 +26,10 @@ namespace Plugin.Sdk.Services
         public ConfigurationService(GeneralTerminalInfo terminalInfo, IAppCache appCache, ILogger logger)
         {
             TerminalInfo = terminalInfo;
-            AppCache = appCache;
             Logger = logger ?? Log.Logger;
         }
 
         protected GeneralTerminalInfo TerminalInfo { get; }
-        protected IAppCache AppCache { get; }
         protected ILogger Logger { get; }
 
         protected virtual string ConfigFileName => typeof(T).Name + ".json";
@@ -128,10 +126,7 @@ namespace Plugin.Sdk.Services
         public RemoteConfigurationService(ITerminalService terminalService, GeneralTerminalInfo terminalInfo, IAppCache appCache, ILogger logger)
             : base(terminalInfo, appCache, logger)
         {
-            TerminalService = terminalService;
         }
-
-        protected ITerminalService TerminalService { get; }
     }
 
     public sealed class LocalCacheService : ILocalCacheService

@@ -393,8 +393,7 @@ namespace Resto.Front.Api.Exceptions
 
     public class PaymentActionFailedException : Exception
     {
-        public PaymentActionFailedException(string message, bool canRetry = true) : base(message) => CanRetry = canRetry;
-        public bool CanRetry { get; }
+        public PaymentActionFailedException(string message, bool canRetry = true) : base(message) { }
     }
 
     public class AuthenticationException : Exception

@@ -49,7 +49,6 @@ namespace Resto.Front.Api
         private readonly List<Button<OrderButton>> _orderButtons = new();
         private readonly List<Button<MenuItem>> _menuItems = new();
         private readonly List<string> _shown = new();
-        private readonly List<string> _printed = new();
         private readonly IPointOfSale _pointOfSale = new PointOfSale();
         private IScreen _screen = new MainScreen();
         private int _nextNumber = 1;
@@ -74,7 +73,6 @@ namespace Resto.Front.Api
 
         // Everything shown to the cashier and printed, one entry each: "[kind] text".
         public IReadOnlyList<string> Shown { get { lock (_sync) return _shown.ToList(); } }
-        public IReadOnlyList<string> Printed { get { lock (_sync) return _printed.ToList(); } }
         public Action<string> Output { get; set; }
         public Func<string, string> InputProvider { get; set; }
         public ConcurrentQueue<string> Inputs { get; } = new ConcurrentQueue<string>();
@@ -185,7 +183,6 @@ namespace Resto.Front.Api
 
         public void ShowOrderEditScreen(Guid orderId) => Act(() => ShowScreen(new OrderEditScreen(GetOrder(orderId))));
         public void ShowPayScreen(Guid orderId) => Act(() => ShowScreen(new OrderPayScreen(GetOrder(orderId))));
-        public void ShowMainScreen() => Act(() => ShowScreen(new MainScreen()));
 
         // A barcode scanned on the order screen; true when a plug-in took it.
         public bool ScanBarcode(Guid orderId, string barcode) => Act(() =>
@@ -739,7 +736,6 @@ namespace Resto.Front.Api
             foreach (var payment in order.PaymentList) text.AppendLine(Pair($"{payment.Type.Name}:", $"{payment.Sum:0.00}"));
             foreach (var part in parts ?? Enumerable.Empty<XElement>()) Render(part, text);
             var result = text.ToString().TrimEnd();
-            lock (_sync) _printed.Add(result);
             Record("Печать", result);
             return result;
         }

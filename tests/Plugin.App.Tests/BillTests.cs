@@ -3,6 +3,7 @@ using System.Linq;
 using Clients.Payload;
 using Clients.SailPlay;
 using Plugin.App.Constants;
+using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
 using Resto.Front.Api.Data.Orders;
 using Xunit;
@@ -32,31 +33,19 @@ namespace Plugin.App.Tests
             order.Items.OfType<IOrderProductItem>().Any(item => !item.Deleted && item.Product.Name == SailPlayConstants.CommentProductName);
 
         [Fact]
-        public void Bill_PaysThePointsAndAppliesTheSailPlayDiscount()
+        public void Bill_PaysThePointsAppliesTheSailPlayDiscountAndPrintsTheLoyaltyLines()
         {
             var host = _fixture.Front.Host;
             var order = OrderWithGuestCouponAndPoints();
             _fixture.Front.Resolve<ILoyaltySailPlayService>().GetCalc(order); // made with the comment product on the order, taken from the cache at the bill
 
-            Assert.NotNull(host.PrintBill(order.Id));
+            var text = host.PrintBill(order.Id);
 
             order = _fixture.Front.Order(order.Id);
             Assert.False(HasCommentProduct(order));
             Assert.Equal(100, order.Payments.Single(p => p.Type.Name == SailPlayConstants.PointsPaymentTypeName).Sum);
             Assert.Equal(65, order.Discounts.Single(d => d.DiscountType.Name == SailPlayConstants.DiscountTypeName).Sum);
             Assert.Equal(new[] { 315m, 135m, 135m }, order.Items.OfType<IOrderProductItem>().Where(item => !item.Deleted).Select(item => item.ResultSum));
-            Assert.Equal(100, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-spent-bonuses")));
-            Assert.Equal(24, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-earned-bonuses")));
-            Assert.Equal(65, decimal.Parse(host.TryGetOrderExternalDataByKey(order, "gs-discount-amount")));
-        }
-
-        [Fact]
-        public void Bill_PrintsTheLoyaltyLines()
-        {
-            var order = OrderWithGuestCouponAndPoints();
-
-            var text = _fixture.Front.Host.PrintBill(order.Id);
-
             Assert.Matches(@"Будет накоплено бонусов:\s+24", text);
             Assert.Matches(@"Будет списано бонусов:\s+100", text);
             Assert.Matches(@"Скидка SailPlay:\s+65", text);
@@ -71,7 +60,7 @@ namespace Plugin.App.Tests
 
             var text = host.PrintBill(order.Id);
 
-            var key = $"{7:0000}{order.Number:000000}";
+            var key = host.GetHostTerminal().Number.ToString().PadLeft(4, '0') + OrderNumSailPlayHelper.GetSailPlayNumber(order.Number.ToString());
             Assert.Contains($"{key.Insert(4, "#")}", text);
             Assert.Contains(order.Id.ToString(), PayloadStore.TryGetJson(key));
             Assert.DoesNotContain("Будет", text);

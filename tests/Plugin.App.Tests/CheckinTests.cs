@@ -25,23 +25,13 @@ namespace Plugin.App.Tests
             Assert.True(host.ScanBarcode(order.Id, code));
 
             order = _fixture.Front.Order(order.Id);
-            Assert.Equal(name, host.GetClientById(order.CustomerIds.Single()).Name);
+            var client = host.GetClientById(order.CustomerIds.Single());
+            Assert.Equal(name, client.Name);
+            Assert.Equal(_fixture.Front.SailPlay.FindGuest(code).Email, client.Emails.SingleOrDefault()?.Value);
             Assert.Contains(order.Items.OfType<IOrderProductItem>(), item => item.Product.Name == SailPlayConstants.CommentProductName && item.Comment.Contains(name));
             Assert.Equal(checkInType, host.TryGetOrderExternalDataByKey(order, "sailplay-checkin-type"));
             Assert.Equal("False", host.TryGetOrderExternalDataByKey(order, "sailplay-checkin-by-hand"));
             Assert.Contains(SailPlayConstants.CheckInTag, _fixture.Front.SailPlay.FindGuest(code).Tags);
-        }
-
-        [Fact]
-        public void Scan_WithTheGuestsEmail_AddsItToTheIikoClient()
-        {
-            var host = _fixture.Front.Host;
-            var order = _fixture.NewOrder("Суп");
-
-            host.ScanBarcode(order.Id, "79991112233");
-
-            var client = host.GetClientById(_fixture.Front.Order(order.Id).CustomerIds.Single());
-            Assert.Contains(client.Emails, email => email.Value == "anna@example.com");
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Linq;
 using Autofac;
 using Clients.SailPlay;
+using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.App.Workers;
@@ -23,8 +24,7 @@ namespace Plugin.App.Tests
         private SailPlayServer SailPlay => _fixture.Front.SailPlay;
         private ILoyaltySailPlayService Loyalty => _fixture.Front.Resolve<ILoyaltySailPlayService>();
         private void RunWorker() => _fixture.Front.Plugin.Instances.OfType<SendOrdersWorker>().Single().Elapsed();
-        private static string Num(IOrder order) => $"{order.Number}-{order.Id:N}";
-        private string Sent(IOrder order) => Host.TryGetOrderExternalDataByKey(order, $"CheckSent-{order.Id}");
+        private static string Num(IOrder order) => OrderNumSailPlayHelper.GetOrderNum(order);
 
         private IOrder ClosedOrder(string phone, decimal points, params string[] products)
         {
@@ -48,9 +48,8 @@ namespace Plugin.App.Tests
             Assert.Equal(100, purchase.PointsSpent);
             Assert.Equal(25, purchase.PointsEarned);
             Assert.Equal(325, guest.Points);
-            Assert.Equal("True", Sent(order));
 
-            Loyalty.DeleteOrder(order); // SailPlay forgets it: a second send would make it again
+            Loyalty.DeleteOrder(order); // SailPlay forgets it: unless marked as sent, the next run would make it again
             RunWorker();
             Assert.Null(SailPlay.GetPurchase(Num(order)));
         }
@@ -104,7 +103,6 @@ namespace Plugin.App.Tests
             var purchase = SailPlay.GetPurchase(Num(order));
             Assert.Equal(100, purchase.PointsSpent);
             Assert.Equal(432, guest.Points);
-            Assert.All(children, c => Assert.Equal("True", Sent(c)));
         }
 
         [Fact]

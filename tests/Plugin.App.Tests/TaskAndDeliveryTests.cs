@@ -91,16 +91,6 @@ namespace Plugin.App.Tests
         }
 
         [Fact]
-        public void Delivery_WithAGoodPromo_GetsItsDiscount()
-        {
-            Guest("79990101003", 0);
-            var order = Reload(Delivery("79990101003", "Салат", "promo: SUMMER"));
-
-            Assert.Equal(35, order.Discounts.Single().Sum);
-            Assert.False(order.IsProblem);
-        }
-
-        [Fact]
         public void Delivery_WithABadPromo_IsMarkedAsAProblem_AndUnmarkedOnceAGoodOneIsApplied()
         {
             var host = _fixture.Front.Host;

@@ -20,7 +20,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.Data.View;
 using Resto.Front.Api.UI;
 using Serilog;
 using TerminalService.Sdk.Helpers;
@@ -82,14 +81,6 @@ namespace Plugin.App.EventsHandlers
                 .DisposeWith(_disposable);
             notification.BeforeDoCheque
                 .Subscribe(LogPayments)
-                .DisposeWith(_disposable);
-            notification.ScreenChanged
-                .Subscribe(screen => _appCache.Add("current-iiko-screen", (screen switch
-                {
-                    IOrderPayScreen => nameof(IOrderPayScreen),
-                    IOrderEditScreen => nameof(IOrderEditScreen),
-                    _ => nameof(IScreen)
-                }).Substring(1)))
                 .DisposeWith(_disposable);
 
             _config = _configurationService.Get();

@@ -11,7 +11,6 @@ namespace Plugin.App.Enums
     /// <summary> С какого экрана открывается окно лояльности </summary>
     public enum OpenKind
     {
-        Default,
         QuickCheckin
     }
 }
