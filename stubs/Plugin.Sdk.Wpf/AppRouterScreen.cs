@@ -20,6 +20,7 @@ namespace Plugin.Sdk.Wpf.ViewModels
             };
             // Как ReactiveUI.WPF: команды и уведомления экранов — в потоке этого окна.
             RxApp.MainThreadScheduler = new DispatcherScheduler(View.Dispatcher);
+            Router = new RoutingState(RxApp.MainThreadScheduler);
             var subscription = Router.CurrentViewModel.Subscribe(vm => View.Dispatcher.Invoke(() => View.Content = ResolveView(vm)));
             View.Closed += (_, _) =>
             {
@@ -29,7 +30,7 @@ namespace Plugin.Sdk.Wpf.ViewModels
             };
         }
 
-        public RoutingState Router { get; } = new RoutingState();
+        public RoutingState Router { get; }
 
         public Window View { get; }
 
