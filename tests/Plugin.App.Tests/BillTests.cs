@@ -22,8 +22,7 @@ namespace Plugin.App.Tests
         {
             var order = _fixture.NewOrder();
             _fixture.Front.Host.ScanBarcode(order.Id, "79991112233");
-            foreach (var product in new[] { "Салат", "Кофе", "Кофе" })
-                _fixture.Front.Host.AddOrderItem(order.Id, _fixture.Front.Host.GetProductsByHostRestraunt().First(p => p.Name == product));
+            _fixture.AddProducts(order, "Салат", "Кофе", "Кофе");
             _fixture.Front.Resolve<IOrderCouponService>().AddCoupon(order, "SUMMER", _fixture.Front.Host);
             _fixture.Front.Resolve<ILoyaltySailPlayService>().AddProvisionalPoints(100, order);
             return order;

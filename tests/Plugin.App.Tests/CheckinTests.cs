@@ -67,7 +67,7 @@ namespace Plugin.App.Tests
 
             host.AddGuestToOrder(order.Id, "79990000042");
             Thread.Sleep(3000);
-            host.AddOrderItem(order.Id, host.GetProductsByHostRestraunt().First(p => p.Name == "Суп"));
+            _fixture.AddProducts(order, "Суп");
             Thread.Sleep(3000);
 
             Assert.Single(_fixture.Front.SailPlay.Guests, guest => guest.Phone == "79990000042");

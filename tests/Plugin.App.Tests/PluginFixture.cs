@@ -19,6 +19,11 @@ namespace Plugin.App.Tests
         {
             var order = Front.Host.OpenOrder();
             Front.Host.ShowOrderEditScreen(order.Id);
+            return AddProducts(order, products);
+        }
+
+        public IOrder AddProducts(IOrder order, params string[] products)
+        {
             foreach (var product in products)
                 Front.Host.AddOrderItem(order.Id, Front.Host.GetProductsByHostRestraunt().First(p => p.Name == product));
             return Front.Order(order.Id);

@@ -7,6 +7,7 @@ using Plugin.App.Enums;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.App.Wpf.ViewModels;
+using Plugin.App.Wpf.Views;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using Resto.Front.Api;
@@ -110,6 +111,7 @@ namespace Plugin.App.Services
                 Locator.CurrentMutable.RegisterViewsForViewModels(typeof(ViewService).Assembly);
             var screen = new AppRouterScreen("SailPlay");
             resources.ApplyTo(screen.View);
+            screen.View.Resources.MergedDictionaries.Add(new Styles());
             navigate(screen, onError);
             screen.View.ShowDialog();
         }
