@@ -52,19 +52,21 @@ namespace Plugin.App.Tests
         }
 
         [Fact]
-        public void Bill_WithNoGuest_PrintsTheSelfCheckinCodeAndKeepsItsPayload_UnlessSelfCheckInIsOff()
+        public void Bill_WithNoGuest_PrintsTheSelfCheckinCodeInItsTemplateAndKeepsItsPayload_UnlessSelfCheckInIsOff()
         {
             var host = _fixture.Front.Host;
             var order = _fixture.NewOrder("Суп");
+            _fixture.Configure(config => config.SelfCheckinQrTemplate = "https://sailplay.example/checkin?code={checkin_code}");
 
             var text = host.PrintBill(order.Id);
 
             var key = host.GetHostTerminal().Number.ToString().PadLeft(4, '0') + OrderNumSailPlayHelper.GetSailPlayNumber(order.Number.ToString());
+            Assert.Contains($"[QR: https://sailplay.example/checkin?code={key}]", text);
             Assert.Contains($"{key.Insert(4, "#")}", text);
             Assert.Contains(order.Id.ToString(), PayloadStore.TryGetJson(key));
             Assert.DoesNotContain("Будет", text);
 
-            _fixture.Configure(config => config.SelfCheckInEnabled = false);
+            _fixture.Configure(config => (config.SelfCheckInEnabled, config.SelfCheckinQrTemplate) = (false, null));
             try
             {
                 Assert.DoesNotContain("QR", host.PrintBill(_fixture.NewOrder("Суп").Id));

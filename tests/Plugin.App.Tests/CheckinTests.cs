@@ -60,17 +60,20 @@ namespace Plugin.App.Tests
         }
 
         [Fact]
-        public void ClientOnATableOrder_IsCreatedInSailPlayOnce()
+        public void ClientOnATableOrder_IsCreatedInSailPlayOnce_AlsoWhenAnotherOrderChangesRightAfter()
         {
             var host = _fixture.Front.Host;
             var order = _fixture.NewOrder("Салат");
+            var other = _fixture.NewOrder("Суп");
 
             host.AddGuestToOrder(order.Id, "79990000042");
+            host.AddGuestToOrder(other.Id, "79990000043");
             Thread.Sleep(3000);
-            _fixture.AddProducts(order, "Суп");
+            _fixture.AddProducts(other, "Салат");
             Thread.Sleep(3000);
 
             Assert.Single(_fixture.Front.SailPlay.Guests, guest => guest.Phone == "79990000042");
+            Assert.Single(_fixture.Front.SailPlay.Guests, guest => guest.Phone == "79990000043");
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Autofac;
 using Clients.SailPlay;
@@ -90,6 +91,11 @@ namespace Plugin.App.Tests
             Assert.Equal(_fixture.Front.Order(order.Id).CustomerIds.Single(), split.CheckInGuest);
             Assert.All(children, c => Assert.Equal(order.Id.ToString(), Host.TryGetOrderExternalDataByKey(c, "sailplay-parent-order")));
             Assert.Equal(new[] { 80m, 20m }, children.Select(c => Loyalty.GetProvisionalPoints(c)));
+
+            var splitElsewhere = _fixture.NewOrder("Суп"); // its split is not in this terminal's local cache
+            Host.AddOrderExternalData("sailplay-parent-order", Guid.NewGuid().ToString(), false, splitElsewhere, Host.AuthenticateByPin("1111"));
+            Loyalty.AddProvisionalPoints(10, splitElsewhere);
+            Assert.Equal(0, Loyalty.GetProvisionalPoints(splitElsewhere));
 
             foreach (var child in children)
             {

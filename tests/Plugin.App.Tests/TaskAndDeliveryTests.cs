@@ -80,11 +80,13 @@ namespace Plugin.App.Tests
                 (Task("guest_checkin", new { OrderId = unknownOrder, GuestPhone = "79991112233" }), unknownOrder.ToString()),
                 (Task("guest_checkin", new { OrderId = order.Id, GuestPhone = "79990101099" }), "Не удалось получить информацию о госте"),
                 (Task("write_off_points", new { OrderId = order.Id }), "В теле запроса не было информации о списании"),
+                (Task("write_off_points", new { OrderId = unknownOrder, BonusesSpend = 10 }), unknownOrder.ToString()),
             };
 
             foreach (var (completion, message) in failures)
             {
                 Assert.Equal(TerminalTaskStatus.Failed, completion.Status);
+                Assert.IsType<TaskFailedResult>(completion.Result);
                 Assert.Contains(message, completion.ResultJson);
             }
             Assert.Empty(_fixture.Front.Order(order.Id).CustomerIds);

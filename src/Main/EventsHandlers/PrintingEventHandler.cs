@@ -88,7 +88,8 @@ namespace Plugin.App.EventsHandlers
                 .Subscribe(item =>
                 {
                     _config = item;
-                });
+                })
+                .DisposeWith(_disposable);
         }
 
         public ILoyaltySailPlayService LoyaltyService => _scope.Resolve<ILoyaltySailPlayService>();
@@ -255,7 +256,6 @@ namespace Plugin.App.EventsHandlers
         private void AddSelfCheckinQR(string payloadKey, ref XElement infoCheque)
         {
             const string placeholder = "{checkin_code}";
-            _config.SelfCheckinQrTemplate = null;
             string qrPayload = _config.SelfCheckinQrTemplate?.Contains(placeholder) == true
                 ? _config.SelfCheckinQrTemplate.Replace(placeholder, payloadKey)
                 : payloadKey;

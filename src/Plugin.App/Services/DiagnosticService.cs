@@ -173,7 +173,7 @@ namespace Plugin.App.Services
             }
             else
             {
-                if (result.Data.Status == Clients.SailPlay.Enums.ResponceStatus.Error)
+                if (result.Data?.Status == Clients.SailPlay.Enums.ResponceStatus.Error)
                 {
                     diagnosticResult = new DiagnosticItem
                     {

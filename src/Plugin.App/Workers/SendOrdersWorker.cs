@@ -109,7 +109,12 @@ public class SendOrdersWorker : BaseWorker
             if (splitOrdersToSend.Any())
             {
                 Logger.Information("[{WorkerName}] Разделенные заказы подлежащие отправке: {Orders}", nameof(SendOrdersWorker), splitOrdersToSend.Select(x => $"{x.Number.ToString()}:{x.Id.ToString()}"));
-                splitOrdersToSend.ForEach(item => SendOrder(item, isSplit: true));
+                splitOrdersToSend.ForEach(item =>
+                {
+                    // Отправка первого из разделенных заказов отмечает отправленными и остальные
+                    if (CheckSplitSent(item))
+                        SendOrder(item, isSplit: true);
+                });
             }
 
         }
@@ -205,9 +210,9 @@ public class SendOrdersWorker : BaseWorker
         {
             if (!isSplitOrder)
             {
-                order = _operationService.TryGetOrderById(order.Id);
-                if (order is not null)
-                    _operationService.AddOrderExternalData(GetSentKey(order.Id), Boolean.TrueString, false, order, _credentials);
+                var currentOrder = _operationService.TryGetOrderById(order.Id);
+                if (currentOrder is not null)
+                    _operationService.AddOrderExternalData(GetSentKey(currentOrder.Id), Boolean.TrueString, false, currentOrder, _credentials);
             }
             else
             {

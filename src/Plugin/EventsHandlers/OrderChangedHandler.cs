@@ -60,11 +60,12 @@ public sealed class OrderChangedHandler : IEventsHandler
 
         _createdClientIds = new List<Guid>();
         _config = configurationService.Get();
-        configurationService.Changed.Subscribe(item => _config = item);
+        _subscription = configurationService.Changed.Subscribe(item => _config = item);
 
         _notificationService.OrderChanged
                             .Select(x => x.Entity)
-                            .Throttle(2.Seconds())
+                            .GroupBy(order => order.Id)
+                            .SelectMany(changes => changes.Throttle(2.Seconds()))
                             .Subscribe(EnsureClientCreated)
                             .DisposeWith(_disposable);
 

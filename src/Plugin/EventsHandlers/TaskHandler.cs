@@ -121,23 +121,30 @@ public sealed class TaskHandler : IEventsHandler
 
     private void OnWriteOff(TerminalService.Sdk.Models.Terminals.TerminalTask<WriteOffPayload> task)
     {
-        var order = _operationService.GetOrderById(task.Payload.OrderId);
-
-        if (order is null)
+        try
         {
-            SendTaskFailedWithLog(task.Id, task.Method, $"Не удалось найти заказ по Id:{task.Payload.OrderId}");
-            return;
-        }
+            var order = _operationService.GetOrderById(task.Payload.OrderId);
 
-        if (task.Payload.IsBonusesSpendMax == false && task.Payload.BonusesSpend <= 0)
+            if (order is null)
+            {
+                SendTaskFailedWithLog(task.Id, task.Method, $"Не удалось найти заказ по Id:{task.Payload.OrderId}");
+                return;
+            }
+
+            if (task.Payload.IsBonusesSpendMax == false && task.Payload.BonusesSpend <= 0)
+            {
+                SendTaskFailedWithLog(task.Id, task.Method, "В теле запроса не было информации о списании");
+                return;
+            }
+
+            var writeOffResult = ApplyWriteOff(order, task.Payload.BonusesSpend, task.Payload.IsBonusesSpendMax);
+
+            _terminalService.TaskCompleteAsync(task.Id, TerminalTaskStatus.Completed, writeOffResult);
+        }
+        catch (Exception e)
         {
-            SendTaskFailedWithLog(task.Id, task.Method, "В теле запроса не было информации о списании");
-            return;
+            SendTaskFailedWithLog(task.Id, task.Method, e.Message);
         }
-
-        var writeOffResult = ApplyWriteOff(order, task.Payload.BonusesSpend, task.Payload.IsBonusesSpendMax);
-
-        _terminalService.TaskCompleteAsync(task.Id, TerminalTaskStatus.Completed, writeOffResult);
     }
 
     private WriteOffResult? ApplyWriteOff(IOrder order, decimal bonusesSpend, bool isBonusesSpendMax)

@@ -107,14 +107,14 @@ namespace Plugin.App.Wpf.ViewModels
                       .WhereNotNull()
                       .Subscribe(route =>
                                  {
+                                     _subscriptionToScan?.Dispose();
                                      if(route is ActionChoiceViewModel)
                                          _subscriptionToScan = _notifyService
                                                               .BarcodeScanned
                                                               .Where(q => !string.IsNullOrEmpty(q))
                                                               .Subscribe(OnScan);
-                                     else
-                                         _subscriptionToScan?.Dispose();
-                                 });
+                                 })
+                      .DisposeWith(_disposables);
             
             GuestCheckinCommand
                .ThrownExceptions

@@ -48,7 +48,11 @@ namespace Plugin.App.Wpf.ViewModels
             }
         }
 
-        protected virtual void OnError(Exception e) => _logger.Error(e, e.Message);
+        protected virtual void OnError(Exception e)
+        {
+            _logger.Error(e, e.Message);
+            SetStatus(StatusPanelState.Error, $"Произошла ошибка: {e.Message}");
+        }
 
         protected void SetStatus(StatusPanelState state, string message)
             => Dispatcher?.Invoke(() =>

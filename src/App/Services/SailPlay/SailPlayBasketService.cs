@@ -101,7 +101,7 @@ namespace Plugin.App.Services.SailPlay
         {
             var products = _operationService
                 .GetProductsByHostRestraunt()
-                .Where(item => item.TryGetParent() == null);
+                .Where(item => item.TryGetParent() == null && item.IsActive);
 
             Parallel.ForEach(products, product =>
             {

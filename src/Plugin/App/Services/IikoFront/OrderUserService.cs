@@ -261,6 +261,7 @@ namespace Plugin.App.Services.IikoFront
             catch (Exception exception)
             {
                 _logger?.Information(exception, "{0}", exception.Message);
+                throw;
             }
         }
 

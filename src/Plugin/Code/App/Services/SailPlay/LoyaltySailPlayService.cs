@@ -122,6 +122,10 @@ namespace Plugin.App.Services.SailPlay
                     if (parentId.HasValue)
                     {
                         var ordersData = _localCache.Get<SailPlayOrder>("order", parentId.Value);
+
+                        if (ordersData == null)
+                            return;
+
                         var orders = _operationService
                             .GetOrders()
                             .Where(entity => ordersData.ChildOrderIds.Contains(entity.Id)).ToList();
@@ -573,7 +577,7 @@ namespace Plugin.App.Services.SailPlay
                 order.Id,
                 key,
                 calc.Cart?.TotalPoints,
-                calc.Cart.TotalDiscountPointsMaxForUser,
+                calc.Cart?.TotalDiscountPointsMaxForUser,
                 calc.Cart?.Positions?.Sum(i => i.Price),
                 calc.Cart?.Positions?.Sum(i => i.NewPrice),
                 calc.Cart?.Positions?.Sum(i => i.DiscountPoints));
