@@ -1,4 +1,4 @@
-// Stand-in for the maker's Plugin.Sdk plug-in start and registration: written from the plug-in's calls (src/Main/Plugin.cs).
+// Stand-in for the maker's Plugin.Sdk plug-in start and registration: written from the plug-in's calls (src/Plugin.App/Plugin.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
