@@ -32,27 +32,27 @@ namespace Plugin.App
                 .SetInstancePerDependency()
                 .ExternalOwned()
                 .As<TerminalService.Sdk.EventsHandlers.IEventsHandler>());
-            base.containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
+            containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
                 .AddMapping<BackOfficeEventHandler>()
                 .SetInstancePerDependency()
                 .ExternalOwned()
                 .As<TerminalService.Sdk.EventsHandlers.IEventsHandler>());
-            base.containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
+            containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
                 .AddMapping<OrderDetailEventsHandler>()
                 .SetInstancePerDependency()
                 .ExternalOwned()
                 .As<TerminalService.Sdk.EventsHandlers.IEventsHandler>());
-            base.containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
+            containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
                 .AddMapping<OrderOpenEventsHandler>()
                 .SetInstancePerDependency()
                 .ExternalOwned()
                 .As<TerminalService.Sdk.EventsHandlers.IEventsHandler>());
-            base.containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
+            containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
                 .AddMapping<OrderPaymentStartEventsHandler>()
                 .SetInstancePerDependency()
                 .ExternalOwned()
                 .As<TerminalService.Sdk.EventsHandlers.IEventsHandler>());
-            base.containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
+            containerBuilder.RegisterPluginEvents((handlersRegistrar, scope) => handlersRegistrar
                 .AddMapping<AloHandler>()
                 .SetInstancePerDependency()
                 .ExternalOwned()

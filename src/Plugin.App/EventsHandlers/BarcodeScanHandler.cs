@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel.Design.Serialization;
 using System.Reactive.Disposables;
 using Autofac;
 using Clients.SailPlay.Enums;
@@ -68,9 +67,9 @@ public sealed class BarcodeScanHandler : IEventsHandler
             }
 
             var phoneValidator = new PhoneValidator();
-            var cardValidation = new CardNumberValidator();
+            var cardValidator = new CardNumberValidator();
             var phone = phoneValidator.Validate(arg.barcode);
-            var card = cardValidation.Validate(arg.barcode);
+            var card = cardValidator.Validate(arg.barcode);
 
             Clients.SailPlay.Models.UserData? userData;
             string? phoneNumber = null;

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;

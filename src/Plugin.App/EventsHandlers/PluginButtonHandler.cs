@@ -60,18 +60,13 @@ namespace Plugin.App.EventsHandlers
                 {
                     if (conf.PluginDisabled && _loyaltyBtnSubscription != null)
                     {
-                        _loyaltyBtnSubscription?.Dispose();
+                        _loyaltyBtnSubscription.Dispose();
                         _loyaltyBtnSubscription = null;
                     }
                     else if (!conf.PluginDisabled && _loyaltyBtnSubscription == null)
                     {
-                        if (_loyaltyBtnSubscription == null)
-                        {
-                            _loyaltyBtnSubscription = _operations.AddButtonToOrderEditScreen("Лояльность", OnLoyaltyButton);
-                        }
+                        _loyaltyBtnSubscription = _operations.AddButtonToOrderEditScreen("Лояльность", OnLoyaltyButton);
                     }
-
-                    return;
                 })
                 .DisposeWith(_subscription);
 

@@ -49,8 +49,7 @@ namespace Plugin.App.EventsHandlers
         private readonly Serilog.ILogger _logger;
         private readonly ILifetimeScope _scope;
         private SailPlayPluginConfig _config;
-        private readonly System.Reactive.Disposables.CompositeDisposable _disposable =
-            new System.Reactive.Disposables.CompositeDisposable();
+        private readonly CompositeDisposable _disposable = new CompositeDisposable();
 
         public PrintingEventHandler(ILifetimeScope lifetimeScope)
         {
@@ -175,8 +174,8 @@ namespace Plugin.App.EventsHandlers
 
             var provisionalPointsSum = _loyaltySailPlayService.GetProvisionalPoints(order);
             var provisionalDiscountSum = _orderDiscountService.GetSailPlayDiscount(order, calcData);
-            var prepaymentamount = order.WasPrepaid ? order.ProcessedPaymentsSum : decimal.Zero; 
-            var orderSum = order.ResultSum - provisionalPointsSum - prepaymentamount;
+            var prepaymentAmount = order.WasPrepaid ? order.ProcessedPaymentsSum : decimal.Zero; 
+            var orderSum = order.ResultSum - provisionalPointsSum - prepaymentAmount;
 
             if (order.CustomerIds.FirstOrDefault() != default)
             {
@@ -229,11 +228,11 @@ namespace Plugin.App.EventsHandlers
                        new XAttribute("left", "Скидка SailPlay:"),
                        new XAttribute("right", $"{provisionalDiscountSum}")));
 
-                if (prepaymentamount > decimal.Zero)
+                if (prepaymentAmount > decimal.Zero)
                 {
                     el.Add(new XElement("pair",
                         new XAttribute("left", "Предоплата:"),
-                        new XAttribute("right", $"{prepaymentamount}")));
+                        new XAttribute("right", $"{prepaymentAmount}")));
                 }
 
                 el.Add(new XElement("pair",

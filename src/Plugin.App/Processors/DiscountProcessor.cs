@@ -15,7 +15,7 @@ namespace Plugin.App.Processors
     /// Класс, реализующий <see cref="IPaymentProcessor"/>.
     /// Платежный тип скидки SailPlay, который не может быть добавлен вручную.
     /// </summary>
-    [PrecreationAttribute]
+    [Precreation]
     public sealed class DiscountProcessor : MarshalByRefObject, IPaymentProcessor
     {
         /// <summary>
@@ -48,7 +48,6 @@ namespace Plugin.App.Processors
                 {
                     throw new PaymentActionFailedException("Данный тип оплаты не может быть добавлен вручную.", false);
                 }
-                return;
             }
             catch (PaymentActionFailedException)
             {

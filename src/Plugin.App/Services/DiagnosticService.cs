@@ -21,7 +21,6 @@ using System.Collections.Generic;
 using Clients.SailPlay.ResponceContent;
 using Clients.SailPlay.Interfaces;
 using Autofac;
-using LazyCache.Providers;
 using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.Models;
 using Plugin.Sdk.Models;
@@ -102,9 +101,9 @@ namespace Plugin.App.Services
             try
             {
                 var config = _configurationService.Get().FirstSailPlayAccount;
-                var _client = new RestClient(config.Server);
+                var client = new RestClient(config.Server);
                 var request = new RestRequest("/");
-                var result = _client.Execute(request);
+                var result = client.Execute(request);
 
                 if (result.StatusCode == 0)
                 {
@@ -253,7 +252,7 @@ namespace Plugin.App.Services
             {
                 return new DiagnosticItem
                 {
-                    Description = $"Не найден пользователь для плагина.",
+                    Description = "Не найден пользователь для плагина.",
                     Success = false,
                     DiagnosticKey = key,
                     ExecutionTime = DateTimeOffset.UtcNow

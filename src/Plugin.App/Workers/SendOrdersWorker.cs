@@ -55,7 +55,7 @@ public class SendOrdersWorker : BaseWorker
         IOperationService operationService,
         ILocalCacheService localCacheService,
         ISafeExternalDataService safeExternalDataService,
-        RemoteConfigurationService<SailPlayPluginConfig> _configurationService,
+        RemoteConfigurationService<SailPlayPluginConfig> configurationService,
         ILifetimeScope scope)
         : base(nameof(SendOrdersWorker), 30.Seconds(), logger: logger)
     {
@@ -66,9 +66,9 @@ public class SendOrdersWorker : BaseWorker
         _localCacheService = localCacheService;
         _safeExternalDataService = safeExternalDataService;
         LoyaltyService = _scope.Resolve<ILoyaltySailPlayService>();
-        _pluginConfig = _configurationService.Get();
+        _pluginConfig = configurationService.Get();
 
-        _configurationService.Changed
+        configurationService.Changed
             .WhereNotNull()
             .Throttle(2.Seconds())
             .Subscribe(conf =>
@@ -101,14 +101,14 @@ public class SendOrdersWorker : BaseWorker
             var ordersToSend = list.Where(item => !CheckSent(item)).ToList();
             if (ordersToSend.Any())
             {
-                Logger.Information("[{WorkerName}] Заказы подлежащие отправке: {Orders}", nameof(SendOrdersWorker), ordersToSend.Select(x => $"{x.Number.ToString()}:{x.Id.ToString()}"));
+                Logger.Information("[{WorkerName}] Заказы подлежащие отправке: {Orders}", nameof(SendOrdersWorker), ordersToSend.Select(x => $"{x.Number}:{x.Id}"));
                 ordersToSend.ForEach(item => SendOrder(item));
             }
 
             var splitOrdersToSend = list.Where(entity => CheckSplitSent(entity)).ToList();
             if (splitOrdersToSend.Any())
             {
-                Logger.Information("[{WorkerName}] Разделенные заказы подлежащие отправке: {Orders}", nameof(SendOrdersWorker), splitOrdersToSend.Select(x => $"{x.Number.ToString()}:{x.Id.ToString()}"));
+                Logger.Information("[{WorkerName}] Разделенные заказы подлежащие отправке: {Orders}", nameof(SendOrdersWorker), splitOrdersToSend.Select(x => $"{x.Number}:{x.Id}"));
                 splitOrdersToSend.ForEach(item =>
                 {
                     // Отправка первого из разделенных заказов отмечает отправленными и остальные

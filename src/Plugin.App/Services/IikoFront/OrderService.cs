@@ -107,16 +107,16 @@ namespace Plugin.App.Services.IikoFront
                     }
                 };
 
-                var dict = OrderExtensions.GetPointToOrders(childOrders, totalPoints);
+                var pointsByOrderId = OrderExtensions.GetPointToOrders(childOrders, totalPoints);
 
                 foreach (var child in childOrders)
                 {
                     _externalDataService.SafeSetExternalData(OrderExtensions._extDataKey, abstractOrder.ParentOrderId.ToString(), child, false, _credentials);
                     _localCacheService.Insert(OrderExtensions._extDataKey, abstractOrder.ParentOrderId, child.Id);
-                    decimal val = dict[child.Id];
-                    if (val > 0)
+                    decimal points = pointsByOrderId[child.Id];
+                    if (points > 0)
                     {
-                        _loyaltySailPlayService.AddProvisionalPoints(val, child, true);
+                        _loyaltySailPlayService.AddProvisionalPoints(points, child, true);
                     }
                 }
 

@@ -33,7 +33,6 @@ namespace Plugin.App.Services.IikoFront
         private readonly IValidateService _validateService;
         private readonly ILifetimeScope _scope;
         private readonly RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
-        private readonly System.Threading.Thread _thread;
         private readonly ICredentials _credentials;
 
         public OrderUserService(ILifetimeScope lifetimeScope)
@@ -48,7 +47,6 @@ namespace Plugin.App.Services.IikoFront
             _validateService = lifetimeScope.Resolve<IValidateService>();
             _configurationService = lifetimeScope.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
             _scope = lifetimeScope;
-            _thread = System.Threading.Thread.CurrentThread;
         }
 
         private IOperationService OperationService => _scope.Resolve<IOperationService>();
@@ -109,11 +107,11 @@ namespace Plugin.App.Services.IikoFront
 
                 checkInType = order.GetCheckinType(phone, card, _safeExternalDataService, _logger);
 
-                var cashKey = $"OrderUserService {phone} {card}";
+                var cacheKey = $"OrderUserService {phone} {card}";
 
-                _appCache.Remove(cashKey);
+                _appCache.Remove(cacheKey);
 
-                var userData = _appCache.GetOrAdd(cashKey,
+                var userData = _appCache.GetOrAdd(cacheKey,
                     entry =>
                     {
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(0);
@@ -248,7 +246,7 @@ namespace Plugin.App.Services.IikoFront
                 else
                 {
                     parentSailPlayOrder.CheckInGuest = client.Id;
-                    foreach (var guid in parentSailPlayOrder?.ChildOrderIds)
+                    foreach (var guid in parentSailPlayOrder.ChildOrderIds)
                     {
                         var orderById = operationService.GetOrderById(guid);
 
@@ -289,12 +287,12 @@ namespace Plugin.App.Services.IikoFront
             return customerGuid != default;
         }
 
-        private void SafeAddClientToOrder(IOperationService os, IOrder order, IClient client, ICredentials _credentials)
+        private void SafeAddClientToOrder(IOperationService os, IOrder order, IClient client, ICredentials credentials)
         {
             try
             {
                 order = os.GetOrderById(order.Id);
-                os.AddClientToOrder(order, client, _credentials);
+                os.AddClientToOrder(order, client, credentials);
             }
             catch (EntityAlreadyInUseException)
             {
@@ -302,7 +300,7 @@ namespace Plugin.App.Services.IikoFront
                     args =>
                     {
                         order = args.Item2.TryGetOrderById(order.Id);
-                        args.Item2.AddClientToOrder(order, client, _credentials);
+                        args.Item2.AddClientToOrder(order, client, credentials);
                         order = args.Item2.TryGetOrderById(order.Id);
                     });
             }

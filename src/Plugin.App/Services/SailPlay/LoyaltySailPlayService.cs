@@ -21,6 +21,7 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.Extensions;
 using Serilog;
@@ -260,7 +261,7 @@ namespace Plugin.App.Services.SailPlay
 
             if (responce != null)
             {
-                if (responce.StatusCode.Equals(HttpStatusCode.OK) && responce != null)
+                if (responce.StatusCode.Equals(HttpStatusCode.OK))
                 {
                     if (responce.Data.Status.Equals(ResponceStatus.Ok))
                     {
@@ -559,7 +560,7 @@ namespace Plugin.App.Services.SailPlay
             var externalPoints = _paymentService.GetPointsCount(order);
 
             var menuScreenName = _appCache.Get<string>("current-iiko-screen");
-            var livingScreenName = "IOrderEditScreen".Substring(1);
+            var livingScreenName = nameof(IOrderEditScreen).Substring(1);
 
             if (menuScreenName == livingScreenName && externalPoints <= 0)
                 externalPoints = GetProvisionalPoints(order);
@@ -671,7 +672,7 @@ namespace Plugin.App.Services.SailPlay
         {
             string phone = _orderUserService.GetUserPhone(order);
             string card = _orderUserService.GetUserCard(order);
-            return $"{"GetCalc"} {order.Id} {phone} {card} {order.FullSum} {GetCalcPoints(order)} ({string.Join(",", _orderCouponService.GetCoupons(order).ToArray())})";
+            return $"{nameof(GetCalc)} {order.Id} {phone} {card} {order.FullSum} {GetCalcPoints(order)} ({string.Join(",", _orderCouponService.GetCoupons(order).ToArray())})";
         }
 
         #endregion

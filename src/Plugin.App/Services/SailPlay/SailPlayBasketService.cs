@@ -139,13 +139,13 @@ namespace Plugin.App.Services.SailPlay
 
         private void SendProduct(IProduct product, ProductSendSettings sendSettings)
         {
-            var res = _basketClient.AddProduct(
+            var alreadyExists = _basketClient.AddProduct(
                 name: product.GetSailPlayProductName(sendSettings),
                 sku: product.GetSailPlayProductSku(sendSettings.SendingById),
                 parentSku: product.TryGetParent()?.GetSailPlayProductGroupSku(sendSettings.SendingById))
                 ?.Content?.Contains("already exist");
 
-            if (res == true)
+            if (alreadyExists == true)
             {
                 _basketClient.EditProduct(
                     name: product.GetSailPlayProductName(sendSettings),

@@ -16,6 +16,7 @@ using Serilog;
 using System.Windows;
 using System.Reactive.Concurrency;
 using ReactiveUI.Fody.Helpers;
+using Clients.SailPlay.Enums;
 using Clients.SailPlay.Models;
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Services;
@@ -260,13 +261,13 @@ namespace Plugin.App.Wpf.ViewModels
 
                 if (_validateService.Phone(Phone))
                 {
-                    ViewManager.SafeChangeProgressBarMessage($"Получение информации о пользователе через номер телефона.", _disposables, _logger);
+                    ViewManager.SafeChangeProgressBarMessage("Получение информации о пользователе через номер телефона.", _disposables, _logger);
                     userData = _sailPlayUserService.GetUserDataByPhone(Phone);
                     checkinType = CheckInType.Phone;
                 }
                 else if (CardValidate(Card))
                 {
-                    ViewManager.SafeChangeProgressBarMessage($"Получение информации о пользователе через номер карты.", _disposables, _logger);
+                    ViewManager.SafeChangeProgressBarMessage("Получение информации о пользователе через номер карты.", _disposables, _logger);
                     userData = _sailPlayUserService.GetUserData(Card);
                     checkinType = CheckInType.Card;
                 }
@@ -275,7 +276,7 @@ namespace Plugin.App.Wpf.ViewModels
                     _operationService.AddErrorMessage("Для продолжени необходимо ввести номер телефона или карты.");
                 }
 
-                if (userData?.Status != 0)
+                if (userData?.Status != ResponceStatus.Ok)
                 {   
                     _operationService.AddErrorMessage("Неудалось получить информацию о госте.");
                     return;
