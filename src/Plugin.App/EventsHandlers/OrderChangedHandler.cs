@@ -63,8 +63,8 @@ public sealed class OrderChangedHandler : IEventsHandler
 
         _notificationService.OrderChanged
                             .Select(x => x.Entity)
-                            .GroupBy(order => order.Id)
-                            .SelectMany(changes => changes.Throttle(2.Seconds()))
+                            .GroupByUntil(order => order.Id, changes => changes.Throttle(2.Seconds()))
+                            .SelectMany(changes => changes.TakeLast(1))
                             .Subscribe(EnsureClientCreated)
                             .DisposeWith(_disposable);
 
